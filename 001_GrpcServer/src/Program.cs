@@ -14,6 +14,7 @@ namespace GrpcServer
             Console.Out.WriteLine("Executing UAG GRPC Server standalone (CTRL-C to exit)...");
             try
             {
+                common.Utilities.Initialize();
                 GrpcServerBuilder builder = new GrpcServerBuilder();
                 builder
                     .WithAddress(System.Net.IPAddress.Any, OEMDefaults.OEMDefaultValues.uagServiceGRPCPort)
