@@ -12,6 +12,11 @@ namespace AggregationServer
         /// The base application namespace.
         /// </summary>
         public const string ValbezaGateway = "http://valbeza.com/UA_Gateway";
+
+        /// <summary>
+        /// The OPC UA diagnostics namespace.
+        /// </summary>
+        public const string OpcUaDiagnostics = "http://opcfoundation.org/UA/Diagnostics";
 #pragma warning restore RCS1110 // Declare type inside namespace.
     }
 }

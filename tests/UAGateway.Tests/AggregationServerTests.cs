@@ -1,0 +1,179 @@
+using AggregationServer;
+using Opc.Ua;
+using Opc.Ua.Configuration;
+using Opc.Ua.Server;
+using Xunit;
+using Server = AggregationServer.AggregationServer;
+
+namespace UAGateway.Tests;
+
+public class AggregationServerTests
+{
+    const string UaUri = "http://opcfoundation.org/UA/";
+
+    sealed class TestServer(List<ClientInterfaceConfiguration> configurations) : Server(configurations, new ApplicationConfiguration(), null)
+    {
+        public MasterNodeManager Master => ServerInternal.NodeManager;
+        public List<ClientInterfaceNodeManager> ClientInterfaces => Master.NodeManagers.OfType<ClientInterfaceNodeManager>().ToList();
+    }
+
+    static ClientInterfaceConfiguration Config(string name, int port)
+    {
+        var endpoint = new ConfiguredEndpoint();
+        endpoint.Update(new EndpointDescription { EndpointUrl = $"opc.tcp://localhost:{port}", SecurityMode = MessageSecurityMode.None, SecurityPolicyUri = SecurityPolicies.None });
+        return new ClientInterfaceConfiguration(endpoint, new ClientInterfaceConfiguration.Settings { Name = name });
+    }
+
+    static async Task<ApplicationInstance> Start(Server server)
+    {
+        var application = new ApplicationInstance { ApplicationConfiguration = new ApplicationConfiguration { ServerConfiguration = new ServerConfiguration() } };
+        await application.Start(server);
+        return application;
+    }
+
+    static NamespaceMapper Mapper(string[] local, string[] remote, string applicationUri) =>
+        Mapper(new NamespaceTable(local), remote, applicationUri);
+
+    static NamespaceMapper Mapper(NamespaceTable local, string[] remote, string applicationUri)
+    {
+        var mapper = new NamespaceMapper { TypeSystemNamespaceUris = [Namespaces.OpcUaDiagnostics] };
+        mapper.Initialize(local, new NamespaceTable(remote), applicationUri);
+        return mapper;
+    }
+
+    [Fact]
+    public void NamespaceMapper_MapsIdsNamesAndVariantsToLocalIndexesAndBack()
+    {
+        var mapper = Mapper([UaUri, "urn:gateway"], [UaUri, "urn:remote", Namespaces.OpcUaDiagnostics], "urn:app:A");
+
+        Assert.Equal([UaUri, "urn:gateway", "urn:app:A:urn:remote", Namespaces.OpcUaDiagnostics], mapper.LocalNamespaceUris.ToArray());
+        Assert.Equal([0, 2, 3], mapper.LocalNamespaceIndexes);
+        var remoteId = new NodeId("Tag", 1);
+        Assert.Equal(new NodeId("Tag", 2), mapper.ToLocalId(remoteId));
+        Assert.Equal(remoteId, mapper.ToRemoteId(new NodeId("Tag", 2)));
+        Assert.Equal(new QualifiedName("Name", 3), mapper.ToLocalName(new QualifiedName("Name", 2)));
+        Assert.Equal(new QualifiedName("Name", 1), mapper.ToRemoteName(new QualifiedName("Name", 2)));
+        Assert.Equal(new NodeId("Tag", 2), mapper.ToLocalVariant(new Variant(remoteId)).Value);
+        Assert.Equal([new NodeId("Tag", 2), new NodeId(5u, 3)], (NodeId[])mapper.ToLocalVariant(new Variant(new[] { remoteId, new NodeId(5u, 2) })).Value);
+        Assert.Equal([remoteId], (NodeId[])mapper.ToRemoteVariant(new Variant(new[] { new NodeId("Tag", 2) })).Value);
+        // Index 7 is not in the remote table.
+        Assert.Equal(new NodeId(9u, 7), mapper.ToLocalId(new NodeId(9u, 7)));
+    }
+
+    [Fact]
+    public void NamespaceURICache_UpdatesReloadsMergesAndRemovesOneClientInterface()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        try
+        {
+            var cache = new NamespaceURICache(new NamespaceURICacheSerializer(file));
+            var first = Mapper([UaUri, "urn:gateway"], [UaUri, "urn:r1"], "urn:app:A");
+            cache.Update(first, "urn:app:A");
+            cache.Update(Mapper(first.LocalNamespaceUris, [UaUri, "urn:r2"], "urn:app:B"), "urn:app:B");
+
+            var reloaded = new NamespaceURICache(new NamespaceURICacheSerializer(file));
+            reloaded.Load();
+            Assert.Equal([UaUri, " ", "urn:app:A:urn:r1", "urn:app:B:urn:r2"], reloaded.MergeNamespaceTable(new NamespaceTable([UaUri])).ToArray());
+
+            reloaded.RemoveAllURIsThatIncludeURN("urn:app:A");
+            var afterRemove = new NamespaceURICache(new NamespaceURICacheSerializer(file));
+            afterRemove.Load();
+            Assert.Equal(["urn:app:B:urn:r2"], afterRemove.GetURIs());
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public void NamespaceURICache_MissingOrCorruptFileGivesEmptyCache()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        try
+        {
+            var cache = new NamespaceURICache(new NamespaceURICacheSerializer(file));
+            cache.Load();
+            Assert.Equal(0, cache.Count);
+            File.WriteAllText(file, "{ not json");
+            cache.Load();
+            Assert.Equal(0, cache.Count);
+        }
+        finally
+        {
+            File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task AggregationServer_RunsOneClientInterfacePerConfigurationAndReconfiguresLive()
+    {
+        var server = new TestServer([Config("A", 48401), Config("B", 48402)]);
+        ClientInterfaceNodeManager.CheckUserPermissionsDelegate check = (identity, permission) => true;
+        server.CheckUserPermissions = check;
+        var failed = new TaskCompletionSource<ClientInterfaceStatusEventArgs>();
+        server.ClientInterfaceStatusEvent += (sender, e) =>
+        {
+            if (e.Type == StatusType.SessionFailed && e.ConnectionName == "A") failed.TrySetResult(e);
+        };
+        var application = await Start(server);
+        try
+        {
+            Assert.Equal(["A", "B"], server.ClientInterfaces.Select(x => x.Settings.Name));
+            Assert.All(server.ClientInterfaces, x => Assert.Same(check, x.CheckUserPermissions));
+
+            // No transport here: the first metadata update (after 5 s) cannot open the session.
+            var e = await failed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Equal(new Uri("opc.tcp://localhost:48401"), e.EndpointUrl);
+            Assert.Equal(StatusCodes.BadNotConnected, e.StatusCode);
+
+            var kept = server.ClientInterfaces[1];
+            server.SetClientInterfaceConfigurations([Config("B", 48402), Config("C", 48403)]);
+            Assert.Equal(["B", "C"], server.ClientInterfaces.Select(x => x.Settings.Name));
+            Assert.Same(kept, server.ClientInterfaces[0]);
+            Assert.Same(check, server.ClientInterfaces[1].CheckUserPermissions);
+
+            // The same server object started again brings back the last list.
+            application.Stop();
+            await application.Start(server);
+            Assert.Equal(["B", "C"], server.ClientInterfaces.Select(x => x.Settings.Name));
+        }
+        finally
+        {
+            application.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task FenvovoNodeManager_AnswersEventNotifierMonitoredItemWithBadAttributeIdInvalid()
+    {
+        var server = new TestServer([]);
+        var application = await Start(server);
+        try
+        {
+            var request = new MonitoredItemCreateRequest
+            {
+                ItemToMonitor = new ReadValueId { NodeId = ObjectIds.Server, AttributeId = Attributes.EventNotifier },
+                MonitoringMode = MonitoringMode.Reporting,
+                RequestedParameters = new MonitoringParameters()
+            };
+            var errors = new List<ServiceResult> { null };
+            server.Master.CreateMonitoredItems(new OperationContext(new RequestHeader(), RequestType.CreateMonitoredItems, null), 1, 100, TimestampsToReturn.Both,
+                [request], errors, new List<MonitoringFilterResult> { null }, new List<IMonitoredItem> { null }, false);
+            Assert.Equal(StatusCodes.BadAttributeIdInvalid, errors[0].Code);
+        }
+        finally
+        {
+            application.Stop();
+        }
+    }
+
+    [Theory]
+    [InlineData(60, 7, 9u)]
+    [InlineData(60, 6, 10u)]
+    public void SubscriptionBuilder_RoundsLifetimeCountUp(int lifetime, int publishingInterval, uint expected)
+    {
+        var settings = new ClientInterfaceConfiguration.Settings { SubscriptionLifetime = lifetime, PublishingInterval = publishingInterval };
+        Assert.Equal(expected, new SubscriptionBuilder(x => x, settings).BuildSubscription().LifetimeCount);
+    }
+}
