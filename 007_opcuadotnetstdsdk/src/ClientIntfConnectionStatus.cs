@@ -30,19 +30,19 @@ namespace opc_ua_dotnet_std_sdk
         {
             switch (e.Type)
             {
-                case AggregationServer.StatusType.Ok:
-                case AggregationServer.StatusType.Reconnected:
+                case AggregationServer.StatusType.SessionCreated:
+                case AggregationServer.StatusType.SessionReconnected:
                     sendStatusUpdate(e.ConnectionName, Connected);
                     break;
-                case AggregationServer.StatusType.Connecting:
-                case AggregationServer.StatusType.Reconnecting:
+                case AggregationServer.StatusType.SessionConnecting:
+                case AggregationServer.StatusType.SessionReconnecting:
                     sendStatusUpdate(e.ConnectionName, Connecting);
                     break;
-                case AggregationServer.StatusType.Bad:
-                case AggregationServer.StatusType.Close:
+                case AggregationServer.StatusType.SessionFailed:
+                case AggregationServer.StatusType.SessionClosing:
                     sendStatusUpdate(e.ConnectionName, Disconnected);
                     break;
-                case AggregationServer.StatusType.SubscriptionFailed:
+                case AggregationServer.StatusType.SubscriptionCreationFailure:
                     break;
                 default:
                     // Any status type added later must be handled here, or Update throws for every

@@ -31,13 +31,13 @@ namespace opc_ua_dotnet_std_sdk
         {
             switch (e.Type)
             {
-                case AggregationServer.StatusType.Ok:
+                case AggregationServer.StatusType.SessionCreated:
                     // A successful session forgets every cached failure for this endpoint, so the
                     // next failure after it is logged again.
                     eventArgsCache = eventArgsCache.Where(x => x.endpoint != e.EndpointUrl.ToString()).ToHashSet();
                     sendEventMessage(LogEventMessageRequest.Types.Type.Info, $"Created session with downstream server. | Endpoint URL = '{e.EndpointUrl}'");
                     break;
-                case AggregationServer.StatusType.Bad:
+                case AggregationServer.StatusType.SessionFailed:
                     // The same status code on the same endpoint is logged only once; a different
                     // code on that endpoint is still logged.
                     if (eventArgsCache.Contains((e.StatusCode, e.EndpointUrl.ToString())))
@@ -50,20 +50,20 @@ namespace opc_ua_dotnet_std_sdk
                     sendEventMessage(LogEventMessageRequest.Types.Type.Error, $"Failure while establishing session with downstream server. | Endpoint URL = '{e.EndpointUrl}', Status Code = '{statusCode}', Description = '{e.Description}'");
                     eventArgsCache.Add((e.StatusCode, e.EndpointUrl.ToString()));
                     break;
-                case AggregationServer.StatusType.Reconnecting:
+                case AggregationServer.StatusType.SessionReconnecting:
                     sendEventMessage(LogEventMessageRequest.Types.Type.Warning, $"Reconnecting session with downstream server. | Endpoint URL = '{e.EndpointUrl}'");
                     break;
-                case AggregationServer.StatusType.Reconnected:
+                case AggregationServer.StatusType.SessionReconnected:
                     sendEventMessage(LogEventMessageRequest.Types.Type.Info, $"Reconnected session with downstream server. | Endpoint URL = '{e.EndpointUrl}'");
                     break;
-                case AggregationServer.StatusType.Close:
+                case AggregationServer.StatusType.SessionClosing:
                     sendEventMessage(LogEventMessageRequest.Types.Type.Info, $"Closed session with downstream server. | Endpoint URL = '{e.EndpointUrl}'");
                     break;
-                case AggregationServer.StatusType.SubscriptionFailed:
+                case AggregationServer.StatusType.SubscriptionCreationFailure:
                     var subStatusCode = e.StatusCode != StatusCodeNotAvailable ? e.StatusCode.ToString("X") : "n/a";
                     sendEventMessage(LogEventMessageRequest.Types.Type.Warning, $"Failed to add subscription for device | Endpoint URL = '{e.EndpointUrl}', Status Code = '{subStatusCode}', Description = '{e.Description}'");
                     break;
-                case AggregationServer.StatusType.Connecting:
+                case AggregationServer.StatusType.SessionConnecting:
                     // Connecting is not logged; only its outcome (Ok or Bad) produces a message.
                     break;
                 default:

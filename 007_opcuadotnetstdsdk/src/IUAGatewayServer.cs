@@ -1,5 +1,4 @@
 using GrpcServer;
-using Helpers.CertHelpers;
 using IPC.PluginToUAG;
 using IPC.UAGToPlugin;
 using Opc.Ua;

@@ -15,28 +15,28 @@ namespace opc_ua_dotnet_std_sdk
         public static MessageMode ClientInterfaceMapMessageMode(IPC.PluginToUAG.MessageMode messageMode) =>
             messageMode switch
             {
-                IPC.PluginToUAG.MessageMode.None => MessageMode.None,
+                IPC.PluginToUAG.MessageMode.NoneMm => MessageMode.None,
                 IPC.PluginToUAG.MessageMode.Sign => MessageMode.Sign,
-                IPC.PluginToUAG.MessageMode.SignEncrypt => MessageMode.SignEncrypt,
+                IPC.PluginToUAG.MessageMode.SignAndEncrypt => MessageMode.SignEncrypt,
                 _ => throw new InvalidOperationException($"Unexpected message mode - '{messageMode}'"),
             };
 
         public static Opc.Ua.MessageSecurityMode ServerInterfaceMapMessageMode(IPC.PluginToUAG.MessageMode messageMode) =>
             messageMode switch
             {
-                IPC.PluginToUAG.MessageMode.None => Opc.Ua.MessageSecurityMode.None,
+                IPC.PluginToUAG.MessageMode.NoneMm => Opc.Ua.MessageSecurityMode.None,
                 IPC.PluginToUAG.MessageMode.Sign => Opc.Ua.MessageSecurityMode.Sign,
-                IPC.PluginToUAG.MessageMode.SignEncrypt => Opc.Ua.MessageSecurityMode.SignAndEncrypt,
+                IPC.PluginToUAG.MessageMode.SignAndEncrypt => Opc.Ua.MessageSecurityMode.SignAndEncrypt,
                 _ => throw new InvalidOperationException($"Unexpected message mode - '{messageMode}'"),
             };
 
         public static SecurityPolicy ClientInterfaceMapSecurityPolicy(SecurityPolicyUri securityPolicy) =>
             securityPolicy switch
             {
-                SecurityPolicyUri.None => SecurityPolicy.None,
+                SecurityPolicyUri.NoneSp => SecurityPolicy.None,
                 SecurityPolicyUri.Basic256Sha256 => SecurityPolicy.Basic256Sha256,
-                SecurityPolicyUri.Aes128Sha256RsaOaep => SecurityPolicy.Aes128_Sha256_Rsa_Oaep,
-                SecurityPolicyUri.Aes256Sha256RsaPss => SecurityPolicy.Aes256_Sha256_Rsa_Pss,
+                SecurityPolicyUri.Aes128Sha256Rsaoaep => SecurityPolicy.Aes128_Sha256_Rsa_Oaep,
+                SecurityPolicyUri.Aes256Sha256Rsapss => SecurityPolicy.Aes256_Sha256_Rsa_Pss,
                 SecurityPolicyUri.Basic128Rsa15 => SecurityPolicy.Basic128Ras15,
                 SecurityPolicyUri.Basic256 => SecurityPolicy.Basic256,
                 _ => throw new InvalidOperationException($"Unexpected security policy - '{securityPolicy}'"),
@@ -66,10 +66,10 @@ namespace opc_ua_dotnet_std_sdk
 
             return securityPolicy switch
             {
-                SecurityPolicyUri.None => Opc.Ua.SecurityPolicies.None,
+                SecurityPolicyUri.NoneSp => Opc.Ua.SecurityPolicies.None,
                 SecurityPolicyUri.Basic256Sha256 => Opc.Ua.SecurityPolicies.Basic256Sha256,
-                SecurityPolicyUri.Aes128Sha256RsaOaep => Opc.Ua.SecurityPolicies.Aes128_Sha256_RsaOaep,
-                SecurityPolicyUri.Aes256Sha256RsaPss => Opc.Ua.SecurityPolicies.Aes256_Sha256_RsaPss,
+                SecurityPolicyUri.Aes128Sha256Rsaoaep => Opc.Ua.SecurityPolicies.Aes128_Sha256_RsaOaep,
+                SecurityPolicyUri.Aes256Sha256Rsapss => Opc.Ua.SecurityPolicies.Aes256_Sha256_RsaPss,
                 _ => throw new InvalidOperationException($"Unexpected security policy - '{securityPolicy}'"),
             };
         }
@@ -82,7 +82,7 @@ namespace opc_ua_dotnet_std_sdk
             {
                 IPC.PluginToUAG.UserIdentityPolicy.Anonymous => UserIdentityPolicy.Anonymous,
                 IPC.PluginToUAG.UserIdentityPolicy.UsernamePassword => UserIdentityPolicy.UserName,
-                IPC.PluginToUAG.UserIdentityPolicy.X509 => UserIdentityPolicy.Certificate,
+                IPC.PluginToUAG.UserIdentityPolicy.X509Certificate => UserIdentityPolicy.Certificate,
                 _ => throw new InvalidOperationException($"Unexpected identity policy - '{userIdentityPolicy}'"),
             };
 

@@ -138,7 +138,7 @@ public sealed class UAGatewayAggregationServer : AggregationServer
 
         // Skipped when no gRPC client was supplied; unlike the count update, an exception here is
         // not caught.
-        grpcClient?.LogEventMessageSync(IPC.UAGToPlugin.LogEventMessageRequest.Types.Type.Informational, sessionCreatedByClientMessage); ;
+        grpcClient?.LogEventMessageSync(IPC.UAGToPlugin.LogEventMessageRequest.Types.Type.Info, sessionCreatedByClientMessage); ;
         Log.Information($"Activated session {session} '{session.Id}' for reason {reason}");
        
     }

@@ -221,10 +221,10 @@ namespace opc_ua_dotnet_std_sdk
             CertificateReissueRequestType requestType = args.request.CertificateReissueRequestType;
             switch (requestType)
             {
-                case CertificateReissueRequestType.ServerIntfAppInstance:
+                case CertificateReissueRequestType.ReissueServerInterfaceCert:
                     GenerateServerInterfaceAppInstanceCertificate();
                     break;
-                case CertificateReissueRequestType.ClientIntfAppInstance:
+                case CertificateReissueRequestType.ReissueClientInterfaceCert:
                     GenerateClientIntferfaceAppInstanceCertificate();
                     break;
                 default:
@@ -588,7 +588,7 @@ namespace opc_ua_dotnet_std_sdk
                 {
                     TransportProfileUri = Profiles.UaTcpTransport,
                     EndpointUrl = configuration.UrlName,
-                    SecurityMode = configuration.messageMode,
+                    SecurityMode = (MessageSecurityMode)configuration.messageMode,
                     SecurityPolicyUri = ClientInterfaceConnectionConfiguration.GetSecurityPolicyURI(configuration
                         .securityPolicy)
                 };
@@ -721,7 +721,7 @@ namespace opc_ua_dotnet_std_sdk
                                     SecurityPolicyUri = SecurityPolicies.None
                                 };
                                 break;
-                            case IPC.PluginToUAG.UserIdentityPolicy.UserName:
+                            case IPC.PluginToUAG.UserIdentityPolicy.UsernamePassword:
                                 uatp = new UserTokenPolicy()
                                 {
                                     TokenType = UserTokenType.UserName,
@@ -730,7 +730,7 @@ namespace opc_ua_dotnet_std_sdk
                                     SecurityPolicyUri = SecurityPolicies.Basic256Sha256
                                 };
                                 break;
-                            case IPC.PluginToUAG.UserIdentityPolicy.Certificate:
+                            case IPC.PluginToUAG.UserIdentityPolicy.X509Certificate:
                                 uatp = new UserTokenPolicy()
                                 {
                                     TokenType = UserTokenType.Certificate,

@@ -43,8 +43,9 @@ namespace opc_ua_gateway
                  .Build())
             .As<GrpcServer.IGrpcServer>();
 
-            // A null is passed to the validator's constructor; one instance serves every resolve.
-            builder.Register(context => new opc_ua_dotnet_std_sdk.UserIdentityTokenValidator(null))
+            // The plugin's answers, through the gRPC client, decide logins and rights; one instance serves every resolve.
+            builder.Register(context => new opc_ua_dotnet_std_sdk.UserIdentityTokenValidator(
+                       context.Resolve<GrpcClient.IGrpcClient>().IsAuthenticated, context.Resolve<GrpcClient.IGrpcClient>().IsAuthorized))
                    .As<opc_ua_dotnet_std_sdk.IUserIdentityTokenValidator>()
                    .SingleInstance();
 

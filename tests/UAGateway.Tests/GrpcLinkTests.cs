@@ -27,7 +27,7 @@ public class GrpcLinkTests
     // The instance certificate, as PEM files under the test app data path, and a stranger's certificate.
     private static readonly string CertPath = Path.Combine(TestAppData.Path, common.CertificateStorePathStrings.GrpcCertificatePath),
         KeyPath = Path.Combine(TestAppData.Path, common.CertificateStorePathStrings.GrpcPrivateKeyPath);
-    private static readonly X509Certificate2 Instance = NewCertificate(true), Other = NewCertificate(false);
+    internal static readonly X509Certificate2 Instance = NewCertificate(true), Other = NewCertificate(false);
 
     [Fact]
     public void ClientInterfaceRequestIsAnsweredByTheHandlerWithPasswordsMaskedInTheLog()
@@ -98,7 +98,7 @@ public class GrpcLinkTests
             client.SessionCountChangedSync(3);
             Assert.True(client.IsAuthenticated("op", "pw"));
             Assert.False(client.IsAuthenticated("op", "wrong"));
-            Assert.Equal(new AuthorizationResponse { IsUserConfigured = true, CanRead = true }, client.IsAuthorized("op"));
+            Assert.Equal(new AuthorizationResponse { IsUserConfigured = true, CanRead = true, CanWrite = true }, client.IsAuthorized("op"));
 
             Assert.Equal(new IMessage[]
             {
@@ -142,7 +142,7 @@ public class GrpcLinkTests
         return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -158,7 +158,7 @@ public class GrpcLinkTests
         return server;
     }
 
-    private static WebApplication StartPlugin(X509Certificate2 certificate, out int port)
+    internal static WebApplication StartPlugin(X509Certificate2 certificate, out int port)
     {
         int listenPort = port = FreePort();
         var builder = WebApplication.CreateBuilder();
@@ -233,7 +233,9 @@ public class GrpcLinkTests
         public virtual Task<Empty> LogEventMessage(LogEventMessageRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<Empty> UpdateClientConnectionStatus(ClientConnectionStatusRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<Empty> SessionCountChanged(SessionCountRequest r, ServerCallContext c) => Got(r, new Empty());
-        public virtual Task<AuthenticationResponse> Authenticate(AuthenticationRequest r, ServerCallContext c) => Got(r, new AuthenticationResponse { IsAuthenticated = r.Password == "pw" });
-        public virtual Task<AuthorizationResponse> Authorize(AuthorizationRequest r, ServerCallContext c) => Got(r, new AuthorizationResponse { IsUserConfigured = true, CanRead = true });
+        public virtual Task<AuthenticationResponse> Authenticate(AuthenticationRequest r, ServerCallContext c) =>
+            Got(r, new AuthenticationResponse { IsAuthenticated = r.Username == "op" && r.Password == "pw" });
+        public virtual Task<AuthorizationResponse> Authorize(AuthorizationRequest r, ServerCallContext c) =>
+            Got(r, r.Username == "op" ? new AuthorizationResponse { IsUserConfigured = true, CanRead = true, CanWrite = true } : new AuthorizationResponse { CanBrowse = true });
     }
 }
