@@ -89,6 +89,7 @@ public class GrpcLinkTests
     [Fact]
     public void GrpcClientDeliversEachCallToThePlugin()
     {
+        FakePlugin.Calls.Clear();
         using (var plugin = StartPlugin(Instance, out int port))
         {
             var client = new GrpcClient.GrpcClient($"https://127.0.0.1:{port}");
