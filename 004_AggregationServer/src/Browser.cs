@@ -126,12 +126,22 @@ namespace AggregationServer
                 }
             };
             session.Browse(null, null, 0, nodesToBrowse, out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos);
-            ClientBase.ValidateResponse(results, nodesToBrowse);
-            if (StatusCode.IsBad(results[0].StatusCode))
+            var references = new ReferenceDescriptionCollection();
+            while (true)
             {
-                throw new ServiceResultException(new ServiceResult(results[0].StatusCode));
+                ClientBase.ValidateResponse(results, nodesToBrowse);
+                if (StatusCode.IsBad(results[0].StatusCode))
+                {
+                    throw new ServiceResultException(new ServiceResult(results[0].StatusCode));
+                }
+                references.AddRange(results[0].References);
+                // The remote server may limit references per node; its continuation point fetches the rest.
+                if (results[0].ContinuationPoint == null || results[0].ContinuationPoint.Length == 0)
+                {
+                    return references;
+                }
+                session.BrowseNext(null, false, new ByteStringCollection { results[0].ContinuationPoint }, out results, out diagnosticInfos);
             }
-            return results[0].References;
         }
     }
 }

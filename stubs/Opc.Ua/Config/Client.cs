@@ -43,6 +43,8 @@ namespace Opc.Ua.Client
             out CallMethodResultCollection results, out DiagnosticInfoCollection diagnosticInfos);
         ResponseHeader Browse(RequestHeader requestHeader, ViewDescription view, uint requestedMaxReferencesPerNode,
             BrowseDescriptionCollection nodesToBrowse, out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos);
+        ResponseHeader BrowseNext(RequestHeader requestHeader, bool releaseContinuationPoints, ByteStringCollection continuationPoints,
+            out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos);
     }
 
     // Never connected: Create always fails, so no instance exists.
@@ -86,6 +88,9 @@ namespace Opc.Ua.Client
 
         public ResponseHeader Browse(RequestHeader requestHeader, ViewDescription view, uint requestedMaxReferencesPerNode,
             BrowseDescriptionCollection nodesToBrowse, out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos) => throw NotConnected();
+
+        public ResponseHeader BrowseNext(RequestHeader requestHeader, bool releaseContinuationPoints, ByteStringCollection continuationPoints,
+            out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos) => throw NotConnected();
     }
 
     public partial class ReverseConnectManager : IDisposable

@@ -1,4 +1,4 @@
-// Stand-in for the OPC Foundation UA .NET Standard SDK (Opc.Ua): service request/response data types (Browse, Read, Write, Call, HistoryRead, MonitoredItems, notifications, headers). Plain in-process behaviour.
+// Stand-in for the OPC Foundation UA .NET Standard SDK (Opc.Ua): service request/response data types (Browse, BrowseNext, Read, Write, Call, HistoryRead, MonitoredItems, notifications, headers). Plain in-process behaviour.
 namespace Opc.Ua
 {
     public partial class RequestHeader
@@ -212,6 +212,13 @@ namespace Opc.Ua
         public BrowseResultCollection() { }
         public BrowseResultCollection(int capacity) : base(capacity) { }
         public BrowseResultCollection(IEnumerable<BrowseResult> collection) : base(collection) { }
+    }
+
+    public partial class ByteStringCollection : List<byte[]>
+    {
+        public ByteStringCollection() { }
+        public ByteStringCollection(int capacity) : base(capacity) { }
+        public ByteStringCollection(IEnumerable<byte[]> collection) : base(collection) { }
     }
 
     public partial class ReferenceDescriptionCollection : List<ReferenceDescription>
