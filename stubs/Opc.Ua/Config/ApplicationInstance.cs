@@ -36,7 +36,15 @@ namespace Opc.Ua.Configuration
                 throw new ServiceResultException(StatusCodes.BadConfigurationError, "The configuration has no application certificate store.");
             }
 
-            X509Certificate2 certificate = Find(id) ?? Create(configuration, id, lifeTimeInMonths);
+            X509Certificate2 certificate;
+            try
+            {
+                certificate = Find(id) ?? Create(configuration, id, lifeTimeInMonths);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is CryptographicException)
+            {
+                throw new ServiceResultException(ServiceResult.Create(e, StatusCodes.BadConfigurationError, "The application certificate could not be found or created."));
+            }
             id.Certificate = certificate;
 
             CertificateValidator validator = configuration.CertificateValidator;
