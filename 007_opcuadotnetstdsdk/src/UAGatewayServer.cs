@@ -926,13 +926,13 @@ namespace opc_ua_dotnet_std_sdk
                             Settings = new ClientInterfaceConnectionConfiguration.CommunicationSettings()
                         };
 
+                    if (cic.Name != null)
+                    {
+                        clientInterfaceConnParams.Settings.Name = cic.Name;
+                    }
+
                     if (cic.CommunicationConfig != null)
                     {
-                        if (cic.Name != null)
-                        {
-                            clientInterfaceConnParams.Settings.Name = cic.Name;
-                        }
-
                         if (cic.CommunicationConfig.HasSessionTimeout)
                         {
                             clientInterfaceConnParams.Settings.SessionTimeout =
