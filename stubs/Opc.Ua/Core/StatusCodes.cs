@@ -60,6 +60,7 @@ namespace Opc.Ua
         public const uint BadNotWritable = 0x803B0000;
         public const uint BadNotImplemented = 0x80400000;
         public const uint BadMonitoredItemIdInvalid = 0x80420000;
+        public const uint BadContinuationPointInvalid = 0x804A0000;
         public const uint BadNoContinuationPoints = 0x804B0000;
         public const uint BadReferenceTypeIdInvalid = 0x804C0000;
         public const uint BadBrowseDirectionInvalid = 0x804D0000;

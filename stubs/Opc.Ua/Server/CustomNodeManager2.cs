@@ -51,10 +51,28 @@ namespace Opc.Ua.Server
 
         public void Add(MonitoredItem datachangeItem)
         {
-            if (!MonitoredItems.Contains(datachangeItem)) MonitoredItems.Add(datachangeItem);
+            if (MonitoredItems.Contains(datachangeItem)) return;
+            if (!HasMonitoredItems) Node.StateChanged += OnNodeChanged;
+            MonitoredItems.Add(datachangeItem);
         }
 
-        public void Remove(MonitoredItem monitoredItem) => MonitoredItems.Remove(monitoredItem);
+        public void Remove(MonitoredItem monitoredItem)
+        {
+            if (MonitoredItems.Remove(monitoredItem) && !HasMonitoredItems) Node.StateChanged -= OnNodeChanged;
+        }
+
+        /// <summary>Each data change item queues the current value of its attribute.</summary>
+        private void OnNodeChanged(ISystemContext context, NodeState node)
+        {
+            lock (NodeManager.Lock)
+            {
+                foreach (MonitoredItem item in MonitoredItems.Where(i => (i.MonitoredItemType & MonitoredItemTypeMask.DataChange) != 0))
+                {
+                    var value = new DataValue(StatusCodes.Good, DateTime.UtcNow);
+                    item.QueueValue(value, node.ReadAttribute(context, item.AttributeId, item.IndexRange, item.DataEncoding, value));
+                }
+            }
+        }
     }
 
     /// <summary>
@@ -286,7 +304,7 @@ namespace Opc.Ua.Server
                     nodeToRead.Processed = true;
                     values[ii] = new DataValue(StatusCodes.Good, DateTime.UtcNow);
                     handle.Index = ii;
-                    if (!handle.Validated) nodesToValidate.Add(handle);
+                    if (!handle.Validated) AddNodeToValidate(handle, errors, nodesToValidate);
                     else errors[ii] = handle.Node.ReadAttribute(systemContext, nodeToRead.AttributeId, nodeToRead.ParsedIndexRange, nodeToRead.DataEncoding, values[ii]);
                 }
             }
@@ -321,7 +339,7 @@ namespace Opc.Ua.Server
                     if (handle == null) continue;
                     nodeToWrite.Processed = true;
                     handle.Index = ii;
-                    if (!handle.Validated) nodesToValidate.Add(handle);
+                    if (!handle.Validated) AddNodeToValidate(handle, errors, nodesToValidate);
                     else errors[ii] = WriteNode(systemContext, handle.Node, nodeToWrite);
                 }
             }
@@ -338,6 +356,13 @@ namespace Opc.Ua.Server
                     errors[handle.Index] = node == null ? new ServiceResult(StatusCodes.BadNodeIdUnknown) : WriteNode(context, node, nodesToWrite[handle.Index]);
                 }
             }
+        }
+
+        /// <summary>An item passed on for validation and left unanswered there is unknown.</summary>
+        private static void AddNodeToValidate(NodeHandle handle, IList<ServiceResult> errors, List<NodeHandle> nodesToValidate)
+        {
+            errors[handle.Index] = StatusCodes.BadNodeIdUnknown;
+            nodesToValidate.Add(handle);
         }
 
         private static ServiceResult WriteNode(ISystemContext context, NodeState node, WriteValue nodeToWrite)
@@ -577,7 +602,10 @@ namespace Opc.Ua.Server
         protected virtual void Dispose(bool disposing) { }
     }
 
-    /// <summary>Holds the standard nodes of namespace 0: the Root, Objects, Types and Views folders and the Server object.</summary>
+    /// <summary>
+    /// Holds the standard nodes of namespace 0: the Root, Objects, Types and Views folders, the Server object and the
+    /// roots of the object and reference type trees.
+    /// </summary>
     public partial class DiagnosticsNodeManager : CustomNodeManager2
     {
         public DiagnosticsNodeManager(IServerInternal server, ApplicationConfiguration configuration) : base(server, configuration, "http://opcfoundation.org/UA/") { }
@@ -592,6 +620,8 @@ namespace Opc.Ua.Server
                 AddNode(root, new FolderState(null), ObjectIds.ViewsFolder, BrowseNames.Views);
                 var server = new BaseObjectState(null) { TypeDefinitionId = ObjectTypeIds.ServerType, EventNotifier = EventNotifiers.SubscribeToEvents };
                 AddNode(objects, server, ObjectIds.Server, BrowseNames.Server);
+                AddPredefinedNode(SystemContext, new BaseObjectTypeState { NodeId = ObjectTypeIds.BaseObjectType, BrowseName = new QualifiedName("BaseObjectType") });
+                AddPredefinedNode(SystemContext, new ReferenceTypeState { NodeId = ReferenceTypeIds.References, BrowseName = new QualifiedName("References") });
             }
         }
 

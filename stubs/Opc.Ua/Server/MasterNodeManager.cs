@@ -263,22 +263,52 @@ namespace Opc.Ua.Server
                         NodeClassMask = nodeToBrowse.NodeClassMask,
                         ResultMask = (BrowseResultMask)nodeToBrowse.ResultMask,
                     };
-                    ReferenceDescriptionCollection references = result.References;
-                    try
-                    {
-                        error = FetchReferences(context, true, ref cp, ref references);
-                    }
-                    catch (Exception e)
-                    {
-                        error = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Unexpected error browsing node.");
-                    }
-                    result.References = references;
-                    if (cp != null) result.ContinuationPoint = cp.Id.ToByteArray();
+                    error = Fetch(context, cp, result);
                 }
                 result.StatusCode = error.StatusCode;
                 diagnosticsExist |= AddDiagnostics(context, diagnosticInfos, error);
             }
             UpdateDiagnostics(context, diagnosticsExist, ref diagnosticInfos);
+        }
+
+        /// <summary>Continues the browses whose continuation points the session keeps; released ones are only freed.</summary>
+        public virtual void BrowseNext(
+            OperationContext context, bool releaseContinuationPoints, ByteStringCollection continuationPoints,
+            out BrowseResultCollection results, out DiagnosticInfoCollection diagnosticInfos)
+        {
+            if (continuationPoints == null) throw new ArgumentNullException(nameof(continuationPoints));
+            results = new BrowseResultCollection(continuationPoints.Count);
+            diagnosticInfos = new DiagnosticInfoCollection(continuationPoints.Count);
+            bool diagnosticsExist = false;
+            foreach (byte[] continuationPoint in continuationPoints)
+            {
+                var result = new BrowseResult();
+                results.Add(result);
+                ContinuationPoint cp = context?.Session?.RestoreContinuationPoint(continuationPoint);
+                ServiceResult error = cp == null ? new ServiceResult(StatusCodes.BadContinuationPointInvalid) : ServiceResult.Good;
+                if (cp != null && releaseContinuationPoints) cp.Dispose();
+                else if (cp != null) error = Fetch(context, cp, result);
+                result.StatusCode = error.StatusCode;
+                diagnosticsExist |= AddDiagnostics(context, diagnosticInfos, error);
+            }
+            UpdateDiagnostics(context, diagnosticsExist, ref diagnosticInfos);
+        }
+
+        private ServiceResult Fetch(OperationContext context, ContinuationPoint cp, BrowseResult result)
+        {
+            ServiceResult error;
+            ReferenceDescriptionCollection references = result.References;
+            try
+            {
+                error = FetchReferences(context, true, ref cp, ref references);
+            }
+            catch (Exception e)
+            {
+                error = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Unexpected error browsing node.");
+            }
+            result.References = references;
+            if (cp != null) result.ContinuationPoint = cp.Id.ToByteArray();
+            return error;
         }
 
         /// <summary>

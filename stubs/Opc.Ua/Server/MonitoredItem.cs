@@ -145,6 +145,17 @@ namespace Opc.Ua.Server
             }
         }
 
+        /// <summary>Takes the queued values, for the client subscription that publishes them.</summary>
+        internal List<DataValue> DequeueValues()
+        {
+            lock (m_lock)
+            {
+                List<DataValue> values = QueuedValues.ToList();
+                QueuedValues.Clear();
+                return values;
+            }
+        }
+
         private void Enqueue<T>(List<T> queue, T entry)
         {
             if (queue.Count >= Math.Max(1L, QueueSize)) queue.RemoveAt(DiscardOldest ? 0 : queue.Count - 1);

@@ -223,7 +223,10 @@ namespace Opc.Ua
 
         protected virtual ServiceResult WriteAttributeValue(ISystemContext context, uint attributeId, DataValue value) => StatusCodes.BadNotWritable;
 
-        public virtual void ClearChangeMasks(ISystemContext context, bool includeChildren) { }
+        /// <summary>Raised by ClearChangeMasks: the node's changes are reported to its monitored items.</summary>
+        internal event Action<ISystemContext, NodeState> StateChanged;
+
+        public virtual void ClearChangeMasks(ISystemContext context, bool includeChildren) => StateChanged?.Invoke(context, this);
 
         /// <summary>OnCreateBrowser when set, else a NodeBrowser over the node's references.</summary>
         public virtual INodeBrowser CreateBrowser(

@@ -1,4 +1,6 @@
-// Stand-in for the OPC Foundation UA .NET Standard SDK (Opc.Ua, Opc.Ua.Server): ServerBase, ServerProperties, SystemContext, StandardServer, ReverseConnectServer, IServerInternal, ServerInternalData, ServerSystemContext, ServerUtils. Plain in-process behaviour, no network transport.
+// Stand-in for the OPC Foundation UA .NET Standard SDK (Opc.Ua, Opc.Ua.Server): ServerBase, ServerProperties, SystemContext, StandardServer, ReverseConnectServer, IServerInternal, ServerInternalData, ServerSystemContext, ServerUtils. Plain in-process behaviour, no network transport: client sessions reach only servers started in this process.
+using System.Net;
+
 namespace Opc.Ua
 {
     public partial class ServerProperties
@@ -70,7 +72,10 @@ namespace Opc.Ua.Server
             ServerUris = new StringTable(new[] { configuration.ApplicationUri });
             TypeTree = new TypeTable();
             DefaultSystemContext = new ServerSystemContext(this);
+            Configuration = configuration;
         }
+
+        internal ApplicationConfiguration Configuration { get; }
 
         public NamespaceTable NamespaceUris { get; }
         public StringTable ServerUris { get; }
@@ -91,6 +96,7 @@ namespace Opc.Ua.Server
     /// <summary>Starts in process: the hooks run in the SDK's order, without endpoints. Stop allows a new Start.</summary>
     public partial class StandardServer : ServerBase
     {
+        private static readonly List<ServerInternalData> s_running = new();
         private readonly object m_lock = new();
         private ServerInternalData m_serverInternal;
 
@@ -113,6 +119,7 @@ namespace Opc.Ua.Server
                     server.SubscriptionManager = CreateSubscriptionManager(server, configuration);
                     OnNodeManagerStarted(server);
                     server.IsRunning = true;
+                    lock (s_running) s_running.Add(server);
                 }
                 catch
                 {
@@ -143,8 +150,24 @@ namespace Opc.Ua.Server
                 m_serverInternal = null;
             }
             if (server == null) return;
+            lock (s_running) s_running.Remove(server);
             server.IsRunning = false;
             server.NodeManager?.Shutdown();
+        }
+
+        /// <summary>
+        /// The running server with a base address on the URL's port and host; localhost, 127.0.0.1 and this machine's
+        /// name are one host.
+        /// </summary>
+        internal static ServerInternalData Find(Uri endpointUrl)
+        {
+            string name = Dns.GetHostName().ToLowerInvariant();
+            string Host(string host) => host is "localhost" or "127.0.0.1" || host == name || host.StartsWith(name + ".") ? "localhost" : host;
+            lock (s_running)
+            {
+                return endpointUrl == null ? null : s_running.FirstOrDefault(server => server.Configuration.ServerConfiguration?.BaseAddresses
+                    .Any(a => Uri.TryCreate(a, UriKind.Absolute, out Uri url) && url.Port == endpointUrl.Port && Host(url.Host) == Host(endpointUrl.Host)) == true);
+            }
         }
     }
 

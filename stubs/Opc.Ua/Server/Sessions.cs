@@ -89,10 +89,11 @@ namespace Opc.Ua.Server
             SessionActivated?.Invoke(session, SessionEventReason.Activated);
         }
 
+        /// <summary>The session is no longer listed when SessionClosing is raised.</summary>
         public void CloseSession(Session session)
         {
-            SessionClosing?.Invoke(session, SessionEventReason.Closing);
             lock (m_sessions) m_sessions.Remove(session);
+            SessionClosing?.Invoke(session, SessionEventReason.Closing);
         }
     }
 
@@ -125,6 +126,11 @@ namespace Opc.Ua.Server
             var subscription = new Subscription(Utils.IncrementIdentifier(ref m_lastSubscriptionId), session);
             lock (m_subscriptions) m_subscriptions.Add(subscription);
             return subscription;
+        }
+
+        internal void DeleteSubscription(uint id)
+        {
+            lock (m_subscriptions) m_subscriptions.RemoveAll(s => s.Id == id);
         }
     }
 
