@@ -11,10 +11,46 @@ public class AggregationServerTests
 {
     const string UaUri = "http://opcfoundation.org/UA/";
 
-    sealed class TestServer(List<ClientInterfaceConfiguration> configurations) : Server(configurations, new ApplicationConfiguration(), null)
+    sealed class TestServer : Server
     {
+        public TestServer(List<ClientInterfaceConfiguration> configurations, string cacheFile = null) : base(configurations, new ApplicationConfiguration(), null)
+        {
+            if (cacheFile != null) namespaceURICache = new(new NamespaceURICacheSerializer(cacheFile));
+        }
+
         public MasterNodeManager Master => ServerInternal.NodeManager;
+        public NamespaceTable NamespaceUris => ServerInternal.NamespaceUris;
         public List<ClientInterfaceNodeManager> ClientInterfaces => Master.NodeManagers.OfType<ClientInterfaceNodeManager>().ToList();
+    }
+
+    // A downstream server started in this process: the folder Line under Objects, with the variables Level and Speed, in "urn:device".
+    internal sealed class Device : StandardServer
+    {
+        public readonly int Port = GrpcLinkTests.FreePort();
+        public BaseDataVariableState Level, Speed;
+
+        public Device() => Start(new ApplicationConfiguration { ApplicationUri = "urn:device-app", ServerConfiguration = new ServerConfiguration { BaseAddresses = { $"opc.tcp://localhost:{Port}" } } });
+
+        protected override MasterNodeManager CreateMasterNodeManager(IServerInternal server, ApplicationConfiguration configuration) =>
+            new MasterNodeManager(server, configuration, null, new NodeManager(server, configuration, this));
+
+        sealed class NodeManager(IServerInternal server, ApplicationConfiguration configuration, Device device) : CustomNodeManager2(server, configuration, "urn:device")
+        {
+            public override void CreateAddressSpace(IDictionary<NodeId, IList<IReference>> externalReferences)
+            {
+                var line = new FolderState(null) { NodeId = new NodeId("Line", NamespaceIndex), BrowseName = new QualifiedName("Line", NamespaceIndex) };
+                line.AddReference(ReferenceTypeIds.Organizes, true, ObjectIds.ObjectsFolder);
+                externalReferences[ObjectIds.ObjectsFolder] = [new NodeStateReference(ReferenceTypeIds.Organizes, false, line.NodeId)];
+                BaseDataVariableState Variable(string name)
+                {
+                    var variable = new BaseDataVariableState(line) { NodeId = new NodeId(name, NamespaceIndex), BrowseName = new QualifiedName(name, NamespaceIndex), Value = 1.5, AccessLevel = 3 };
+                    line.AddChild(variable);
+                    return variable;
+                }
+                (device.Level, device.Speed) = (Variable("Level"), Variable("Speed"));
+                AddPredefinedNode(SystemContext, line);
+            }
+        }
     }
 
     static ClientInterfaceConfiguration Config(string name, int port)
@@ -141,6 +177,59 @@ public class AggregationServerTests
         finally
         {
             application.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task AggregationServer_BrowsesReadsWritesAndMonitorsADeviceThroughItsClientInterface()
+    {
+        using var device = new Device();
+        string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        var server = new TestServer([Config("Device", device.Port)], file);
+        var statuses = new List<StatusType>();
+        server.ClientInterfaceStatusEvent += (sender, e) => { lock (statuses) statuses.Add(e.Type); };
+        var application = await Start(server);
+        try
+        {
+            OperationContext Context(RequestType type) => new(new RequestHeader(), type, null);
+            ExpandedNodeId Child(ExpandedNodeId parent, string name)
+            {
+                server.Master.Browse(Context(RequestType.Browse), null, 0, [new BrowseDescription { NodeId = (NodeId)parent, ResultMask = (uint)BrowseResultMask.All }], out var results, out _);
+                return results[0].References.SingleOrDefault(r => r.BrowseName?.Name == name)?.NodeId;
+            }
+
+            // The first metadata update (after 5 s) opens the session; then the device's nodes appear under the client interface's folder.
+            ExpandedNodeId root = Child(ObjectIds.ObjectsFolder, "Device");
+            Assert.True(SpinWait.SpinUntil(() => Child(root, "Line") != null, TimeSpan.FromSeconds(30)));
+            lock (statuses) Assert.Equal([StatusType.SessionConnecting, StatusType.SessionCreated], statuses);
+            var level = (NodeId)Child(Child(root, "Line"), "Level");
+            Assert.Equal(new NodeId("Level", (ushort)server.NamespaceUris.GetIndex(":Device:urn:device")), level);
+            var cache = new NamespaceURICache(new NamespaceURICacheSerializer(file));
+            cache.Load();
+            Assert.Contains(":Device:urn:device", cache.GetURIs());
+
+            server.Master.Read(Context(RequestType.Read), 0, TimestampsToReturn.Both, [new ReadValueId { NodeId = level }], out var values, out _);
+            Assert.Equal(1.5, values[0].Value);
+            server.Master.Write(Context(RequestType.Write), [new WriteValue { NodeId = level, Value = new DataValue(new Variant(2.5)) }], out var results, out _);
+            Assert.Equal(StatusCodes.Good, results[0].Code);
+            Assert.Equal(2.5, device.Level.Value);
+
+            var items = new List<IMonitoredItem> { null };
+            server.Master.CreateMonitoredItems(Context(RequestType.CreateMonitoredItems), 1, 100, TimestampsToReturn.Both,
+                [new MonitoredItemCreateRequest { ItemToMonitor = new ReadValueId { NodeId = level }, MonitoringMode = MonitoringMode.Reporting, RequestedParameters = new MonitoringParameters { QueueSize = 10 } }],
+                new List<ServiceResult> { null }, new List<MonitoringFilterResult> { null }, items, false);
+            device.Level.Value = 7.0;
+            device.Level.ClearChangeMasks(null, false);
+            Assert.True(SpinWait.SpinUntil(() => ((Opc.Ua.Server.MonitoredItem)items[0]).QueuedValues.ToArray().Any(v => Equals(v.Value, 7.0)), TimeSpan.FromSeconds(10)));
+
+            // The device stops: the next keep-alive reports the lost connection.
+            device.Stop();
+            Assert.True(SpinWait.SpinUntil(() => { lock (statuses) return statuses.Contains(StatusType.SessionReconnecting); }, TimeSpan.FromSeconds(15)));
+        }
+        finally
+        {
+            application.Stop();
+            File.Delete(file);
         }
     }
 

@@ -178,6 +178,45 @@ public class GatewayTests
         Assert.Equal(new[] { "op", "Data Client" }, rig.Seen<AuthorizationRequest>().Select(r => r.Username).Distinct());
     }
 
+    [Fact]
+    public async Task ClientSessionsOnTheGatewayAreAuthenticatedCountedAndAuthorizedByThePlugin()
+    {
+        using var rig = new Rig();
+        using var device = new AggregationServerTests.Device();
+        uint port = (uint)GrpcLinkTests.FreePort();
+        rig.Apply(ServerRequest(("localhost", port)), 1);
+        // Sent without a communication config, the client interface keeps its name.
+        Assert.True(rig.Gateway.OnClientInterfaceReceived(new() { ClientInterfaceConfigurations = { new ClientInterfaceConfig { Name = "Device", EndpointURL = $"opc.tcp://localhost:{device.Port}" } } }));
+        Rig.WaitFor(() => rig.Seen<ClientConnectionStatusRequest>().Any(s => s.ConnectionName == "Device" && s.Status == ClientIntfConnectionStatus.Connected));
+
+        var endpoint = new ConfiguredEndpoint();
+        endpoint.Update(new EndpointDescription { EndpointUrl = $"opc.tcp://localhost:{port}" });
+        Task<Opc.Ua.Client.ISession> Open(string password) =>
+            Opc.Ua.Client.Session.Create(new ApplicationConfiguration { ApplicationUri = "urn:client" }, endpoint, false, "client", 60000, new UserIdentity("viewer", password), null);
+        var session = await Open("viewer1");
+        Assert.Contains(rig.Seen<AuthenticationRequest>(), r => r.Username == "viewer");
+        Assert.Equal(1u, rig.Seen<SessionCountRequest>().Last().SessionCount);
+        Assert.Contains(rig.Seen<LogEventMessageRequest>(), e => e.Type == EventType.Info && e.Message.Contains("urn:client"));
+
+        // The device's Level, in the namespace the gateway mapped once its metadata update ran.
+        var level = new ReadValueIdCollection { new ReadValueId() };
+        Rig.WaitFor(() =>
+        {
+            session.FetchNamespaceTables();
+            level[0].NodeId = new NodeId("Level", (ushort)Array.FindIndex(session.NamespaceUris.ToArray(), u => u?.EndsWith(":urn:device") == true));
+            session.Read(null, 0, TimestampsToReturn.Both, level, out var values, out _);
+            return Equals(values[0].Value, 1.5);
+        });
+        session.Write(null, [new WriteValue { NodeId = level[0].NodeId, Value = new DataValue(new Variant(9.0)) }], out var results, out _);
+        Assert.True(StatusCode.IsBad(results[0]));
+        Assert.Equal(1.5, device.Level.Value);
+        Assert.Contains(rig.Seen<AuthorizationRequest>(), r => r.Username == "viewer");
+
+        Assert.Equal(StatusCodes.BadUserAccessDenied, (await Assert.ThrowsAsync<ServiceResultException>(() => Open("wrong"))).StatusCode);
+        session.Close();
+        Assert.Equal(0u, rig.Seen<SessionCountRequest>().Last().SessionCount);
+    }
+
     // The plugin on 127.0.0.1 and, as InversionOfControl joins them, a gateway with a real GrpcServer and GrpcClient, the
     // validator answered through that client and MelvilinUAServer with FileOps; the gateway is started.
     private sealed class Rig : IDisposable

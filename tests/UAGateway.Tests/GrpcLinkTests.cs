@@ -235,8 +235,12 @@ public class GrpcLinkTests
         public virtual Task<Empty> UpdateClientConnectionStatus(ClientConnectionStatusRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<Empty> SessionCountChanged(SessionCountRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<AuthenticationResponse> Authenticate(AuthenticationRequest r, ServerCallContext c) =>
-            Got(r, new AuthenticationResponse { IsAuthenticated = r.Username == "op" && r.Password == "pw" });
-        public virtual Task<AuthorizationResponse> Authorize(AuthorizationRequest r, ServerCallContext c) =>
-            Got(r, r.Username == "op" ? new AuthorizationResponse { IsUserConfigured = true, CanRead = true, CanWrite = true } : new AuthorizationResponse { CanBrowse = true });
+            Got(r, new AuthenticationResponse { IsAuthenticated = (r.Username, r.Password) is ("op", "pw") or ("viewer", "viewer1") });
+        public virtual Task<AuthorizationResponse> Authorize(AuthorizationRequest r, ServerCallContext c) => Got(r, r.Username switch
+        {
+            "op" => new AuthorizationResponse { IsUserConfigured = true, CanRead = true, CanWrite = true },
+            "viewer" => new AuthorizationResponse { IsUserConfigured = true, CanBrowse = true, CanRead = true },
+            _ => new AuthorizationResponse { CanBrowse = true },
+        });
     }
 }
