@@ -1044,8 +1044,12 @@ namespace opc_ua_dotnet_std_sdk
             {
                 if (disposing)
                 {
-                    // dispose managed state (managed objects).
-                    applyConfigurationTask?.Dispose();
+                    // dispose managed state (managed objects). An apply may still be finishing after
+                    // its Running report, and a task that has not completed cannot be disposed.
+                    if (applyConfigurationTask?.IsCompleted ?? false)
+                    {
+                        applyConfigurationTask.Dispose();
+                    }
                 }
 
                 disposedValue = true;

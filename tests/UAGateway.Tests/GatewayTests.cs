@@ -116,6 +116,22 @@ public class GatewayTests
     }
 
     [Fact]
+    public void TheGatewayIsDisposedWhileAnApplyStillWaitsForThePluginsAnswer()
+    {
+        GrpcLinkTests.FakePlugin.HealthReplyDelay = TimeSpan.FromSeconds(1);
+        try
+        {
+            // The rig is disposed as soon as the plugin has recorded RUNNING, before it answers.
+            using var rig = new Rig();
+            rig.Apply(ServerRequest(("localhost", (uint)GrpcLinkTests.FreePort())), 1);
+        }
+        finally
+        {
+            GrpcLinkTests.FakePlugin.HealthReplyDelay = TimeSpan.Zero;
+        }
+    }
+
+    [Fact]
     public void StatusEventsBecomeConnectionStatusesAndARepeatedFailureIsReportedOnceUntilConnected()
     {
         var statuses = new List<string>();

@@ -230,7 +230,15 @@ public class GrpcLinkTests
             return Task.FromResult(reply);
         }
 
-        public virtual Task<Empty> UpdateHealth(HealthStatusRequest r, ServerCallContext c) => Got(r, new Empty());
+        // How long the plugin takes to answer a health report it has recorded.
+        public static TimeSpan HealthReplyDelay;
+
+        public virtual async Task<Empty> UpdateHealth(HealthStatusRequest r, ServerCallContext c)
+        {
+            Empty reply = await Got(r, new Empty());
+            await Task.Delay(HealthReplyDelay);
+            return reply;
+        }
         public virtual Task<Empty> LogEventMessage(LogEventMessageRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<Empty> UpdateClientConnectionStatus(ClientConnectionStatusRequest r, ServerCallContext c) => Got(r, new Empty());
         public virtual Task<Empty> SessionCountChanged(SessionCountRequest r, ServerCallContext c) => Got(r, new Empty());
