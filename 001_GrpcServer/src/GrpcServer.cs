@@ -176,9 +176,8 @@ namespace GrpcServer
         {
             if (isRunning)
             {
-                // The returned task is not awaited, so the log line and the flag change can happen
-                // before shutdown finishes.
-                host.StopAsync();
+                // Waits for the shutdown to finish, so the log line and the flag change follow it.
+                host.StopAsync().GetAwaiter().GetResult();
                 Log.Information("Internal GRPC server stopped...");
                 isRunning = false;
             }

@@ -33,6 +33,7 @@ public class GrpcLinkTests
     public void ClientInterfaceRequestIsAnsweredByTheHandlerWithPasswordsMaskedInTheLog()
     {
         var sink = new Sink();
+        _ = Instance; // the test app data, whose set-up starts the program's own logger, comes first
         var previous = Log.Logger;
         Log.Logger = new LoggerConfiguration().WriteTo.Sink(sink).CreateLogger();
         try
@@ -48,6 +49,15 @@ public class GrpcLinkTests
             Assert.Equal(request, seen);
             server.OnClientInterfaceReceived = r => throw new InvalidOperationException("boom");
             Assert.False(Send());
+            // Stop returns once the host has stopped, after the request in progress is answered.
+            bool answered = false;
+            var answering = new ManualResetEventSlim();
+            server.OnClientInterfaceReceived = r => { answering.Set(); Thread.Sleep(500); return answered = true; };
+            Task<bool> pending = Task.Run(Send);
+            answering.Wait();
+            server.Stop();
+            Assert.True(answered);
+            Assert.True(pending.Result);
 
             Assert.Contains(sink, l => l.StartsWith("Received ClientInterfaceRequest") && l.Contains("\"******\""));
             Assert.DoesNotContain(sink, l => l.Contains("secret"));
