@@ -743,9 +743,10 @@ namespace AggregationServer
                 }
                 session.ReadValues(remoteNodesRead, out DataValueCollection valuesRead, out IList<ServiceResult> serviceResults);
 
+                int index = 0;
                 foreach (DataValue value in valuesRead)
                 {
-                    NodeHandle handle = handles[valuesRead.IndexOf(value)];
+                    NodeHandle handle = handles[index++];
                     MonitoredItem localMonitoredItem = localMonitoredItems[handle.Index] as MonitoredItem;
                     // create local copy by updating the value.
                     BaseDataVariableState? localAttributes = handle.Node as BaseDataVariableState;
@@ -855,10 +856,18 @@ namespace AggregationServer
             catch (Exception e)
             {
                 ServiceResult error = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Could not access external system.");
-                // could not connect to the remote server.
+                // could not connect to the remote server. An item that was not created yet gets the
+                // error as its result.
                 for (int ii = 0; ii < nodesToProcess.Count; ii++)
                 {
-                    (monitoredItems[nodesToProcess[ii].Index] as MonitoredItem).SetSamplingError(error);
+                    if (monitoredItems[nodesToProcess[ii].Index] is MonitoredItem monitoredItem)
+                    {
+                        monitoredItem.SetSamplingError(error);
+                    }
+                    else
+                    {
+                        errors[nodesToProcess[ii].Index] = error;
+                    }
                 }
             }
             m_log.LogContextualTrace(Log.InOut.Exit);
@@ -944,8 +953,8 @@ namespace AggregationServer
 
                         ServiceResult m_Result = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Could not modify Monitored Item with UA Gateway Configuration.");
 
-                        errors.Add(m_Result);
-                        return;
+                        errors[ii] = m_Result;
+                        continue;
                     }
 
                     // check if local node monitored item, and return early if so.
@@ -1182,7 +1191,7 @@ namespace AggregationServer
 
                     // modify the downstream monitored item
                     Subscription downsreamSubscription = ClientInterfaceSessionManager.GetSubscriptions()
-                        .Where(x => x == ClientInterfaceSessionManager.FindCorrespondingDownstreamMonitoredItem(monitoredItem).Subscription).Single();
+                        .Where(x => x == ClientInterfaceSessionManager.FindCorrespondingDownstreamMonitoredItem(monitoredItem)?.Subscription).SingleOrDefault();
 
                     if (downsreamSubscription != null)
                     {
@@ -1414,6 +1423,10 @@ namespace AggregationServer
                 case RequestType.Browse:
                 case RequestType.BrowseNext:
                 case RequestType.TranslateBrowsePathsToNodeIds:
+                case RequestType.Read:
+                case RequestType.Write:
+                case RequestType.Call:
+                case RequestType.CreateMonitoredItems:
                     break;
                 default:
                     m_log.LogContextualTrace($"{Log.InOut.Exit} - return null for request type '{context.OperationContext.RequestType}'");
@@ -1706,7 +1719,7 @@ namespace AggregationServer
             SystemContext.Copy(context);
 
             // perform read operation.
-            for (int ii = 0; ii < nodesToRead.Count; ii++)
+            for (int ii = 0; ii < nodesToProcess.Count; ii++)
             {
                 NodeHandle handle = nodesToProcess[ii];
 
@@ -2466,8 +2479,8 @@ namespace AggregationServer
             NodeHandle nodeToProcess)
         {
             NodeState nodeState = null;
-            // Only Variable is handled here. Any other node class is logged and its downstream
-            // item is flagged for deletion.
+            // Only Variable is handled here. Any other node class is logged, its downstream item
+            // is flagged for deletion and null is returned.
             if (downstreamMonitoredItem.NodeClass == NodeClass.Variable)
             {
                 nodeState = new BaseDataVariableState(null);
@@ -2479,6 +2492,7 @@ namespace AggregationServer
                 m_log.Do.LogError($"Unsupported NodeClass '{downstreamMonitoredItem.NodeClass}' received from downstream monitored item. " +
                     $"Failed to create local monitored item. Flagging downstream item corresponding to local node id '{nodeToProcess.NodeId}' for deletion");
                 downstreamMonitoredItem.Subscription.RemoveItem(downstreamMonitoredItem);
+                return null;
             }
             nodeState.NodeId = nodeToProcess.NodeId;
             nodeState.Handle = downstreamMonitoredItem;

@@ -34,9 +34,10 @@ namespace AggregationServer
         public uint StatusCode { get; set; } = StatusCodeNotAvailable;
 
         /// <summary>
-        /// The value to report for an unavailable status code.
+        /// The value to report for an unavailable status code: no status code has it, Good (0)
+        /// included.
         /// </summary>
-        public static uint StatusCodeNotAvailable;
+        public const uint StatusCodeNotAvailable = uint.MaxValue;
 #pragma warning restore RCS1110 // Declare type inside namespace.
     }
 }

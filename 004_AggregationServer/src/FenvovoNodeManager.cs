@@ -73,10 +73,10 @@ namespace AggregationServer
                     itemsToCreate[ii].ItemToMonitor != null &&
                     itemsToCreate[ii].ItemToMonitor.AttributeId == Attributes.EventNotifier)
                 {
-                    // The attribute is rewritten in place so the base call does not create an
-                    // event item. The caller's request objects keep NodeId after this method
-                    // returns.
-                    itemsToCreate[ii].ItemToMonitor.AttributeId = Attributes.NodeId;
+                    // The attribute is rewritten in place to an id no node has (0), so the base
+                    // call rejects the item and creates none. The caller's request objects keep 0
+                    // after this method returns.
+                    itemsToCreate[ii].ItemToMonitor.AttributeId = 0;
                     eventResults.Add(ii);
                     m_log.Do.LogDebug($"CreateMonitoredItems for event rejected {ii}");
                 }
@@ -139,11 +139,11 @@ namespace AggregationServer
             {
                 throw new ArgumentNullException(nameof(nodesToRead));
             }
-            else if (nodesToRead[0].NodeId.NamespaceIndex == 0) // For NodeManager subscription item. We don't support reading NodeManagerState
+            else if (nodesToRead.Count == 0 || nodesToRead[0].NodeId.NamespaceIndex == 0) // For NodeManager subscription item. We don't support reading NodeManagerState
             {
-                // Only the first item's namespace chooses the route. When it is namespace 0, the
-                // whole batch, including items from other namespaces, goes to the base
-                // implementation.
+                // Only the first item's namespace chooses the route. When it is namespace 0, or
+                // there is no item, the whole batch, including items from other namespaces, goes
+                // to the base implementation.
                 base.Read(
                     context,
                     maxAge,

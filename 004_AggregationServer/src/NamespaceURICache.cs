@@ -84,7 +84,7 @@ namespace AggregationServer
 
             // Create a list of any entries in the cache with the originating application uri, used below
             // to delete existing cache entries when those entries don't have a corresponding remote namespace uri
-            List<string> obsoleteCacheEntries = cache.Where(kvp => kvp.Value.Contains(applicationUri)).Select(kvp => kvp.Value).ToList();
+            List<string> obsoleteCacheEntries = cache.Where(kvp => kvp.Value.StartsWith(applicationUri + ":", StringComparison.Ordinal)).Select(kvp => kvp.Value).ToList();
 
             // Read the entries the activated monitored item added to the local namespace table and add those to the namespace cache
             for (uint i = 0; i < remoteNamespaceURIs.Count; i++)
@@ -186,7 +186,7 @@ namespace AggregationServer
         {
             // Note: serialize cache after update to align with "new" functionality in the cs_interface.
             // This method is basically used to support the equivalent _new_ action on the admin UI.
-            var indexes = cache.Where(kvp => kvp.Value.Contains(uniqueServerURN + ":")).Select(kvp => kvp.Key).ToList();
+            var indexes = cache.Where(kvp => kvp.Value.StartsWith(uniqueServerURN + ":", StringComparison.Ordinal)).Select(kvp => kvp.Key).ToList();
             foreach (var index in indexes)
             {
                 cache.Remove(index);

@@ -105,16 +105,18 @@ public class AggregationServerTests
             var cache = new NamespaceURICache(new NamespaceURICacheSerializer(file));
             var first = Mapper([UaUri, "urn:gateway"], [UaUri, "urn:r1"], "urn:app:A");
             cache.Update(first, "urn:app:A");
-            cache.Update(Mapper(first.LocalNamespaceUris, [UaUri, "urn:r2"], "urn:app:B"), "urn:app:B");
+            cache.Update(Mapper(first.LocalNamespaceUris, [UaUri, "urn:r2"], "urn:app:AB"), "urn:app:AB");
+            // A's next update keeps AB's entries: "urn:app:A" is only the start of AB's URN.
+            cache.Update(first, "urn:app:A");
 
             var reloaded = new NamespaceURICache(new NamespaceURICacheSerializer(file));
             reloaded.Load();
-            Assert.Equal([UaUri, " ", "urn:app:A:urn:r1", "urn:app:B:urn:r2"], reloaded.MergeNamespaceTable(new NamespaceTable([UaUri])).ToArray());
+            Assert.Equal([UaUri, " ", "urn:app:A:urn:r1", "urn:app:AB:urn:r2"], reloaded.MergeNamespaceTable(new NamespaceTable([UaUri])).ToArray());
 
             reloaded.RemoveAllURIsThatIncludeURN("urn:app:A");
             var afterRemove = new NamespaceURICache(new NamespaceURICacheSerializer(file));
             afterRemove.Load();
-            Assert.Equal(["urn:app:B:urn:r2"], afterRemove.GetURIs());
+            Assert.Equal(["urn:app:AB:urn:r2"], afterRemove.GetURIs());
         }
         finally
         {
@@ -162,6 +164,21 @@ public class AggregationServerTests
             var e = await failed.Task.WaitAsync(TimeSpan.FromSeconds(30));
             Assert.Equal(new Uri("opc.tcp://localhost:48401"), e.EndpointUrl);
             Assert.Equal(StatusCodes.BadNotConnected, e.StatusCode);
+
+            // A's own folder is checked locally: it has no such method. With no session, a monitored item on it fails with the
+            // session's error, and a history read that also holds another manager's node is answered for A's node alone.
+            OperationContext Context(RequestType type) => new(new RequestHeader(), type, null);
+            server.Master.Browse(Context(RequestType.Browse), null, 0, [new BrowseDescription { NodeId = ObjectIds.ObjectsFolder, ResultMask = (uint)BrowseResultMask.All }], out var browsed, out _);
+            var folderA = (NodeId)browsed[0].References.Single(r => r.BrowseName?.Name == "A").NodeId;
+            server.Master.Call(Context(RequestType.Call), [new CallMethodRequest { ObjectId = folderA, MethodId = new NodeId(1u) }], out var called, out _);
+            Assert.Equal(StatusCodes.BadMethodInvalid, called[0].StatusCode);
+            var errors = new List<ServiceResult> { null };
+            server.Master.CreateMonitoredItems(Context(RequestType.CreateMonitoredItems), 1, 100, TimestampsToReturn.Both,
+                [new MonitoredItemCreateRequest { ItemToMonitor = new ReadValueId { NodeId = folderA, AttributeId = Attributes.DisplayName }, RequestedParameters = new MonitoringParameters() }],
+                errors, new List<MonitoringFilterResult> { null }, new List<IMonitoredItem> { null }, false);
+            Assert.Equal(StatusCodes.BadNotConnected, errors[0].Code);
+            server.ClientInterfaces[0].HistoryRead(Context(RequestType.HistoryRead), null, TimestampsToReturn.Both, false,
+                [new HistoryReadValueId { NodeId = ObjectIds.ObjectsFolder }, new HistoryReadValueId { NodeId = folderA }], new List<HistoryReadResult> { null, null }, new List<ServiceResult> { null, null });
 
             var kept = server.ClientInterfaces[1];
             server.SetClientInterfaceConfigurations([Config("B", 48402), Config("C", 48403)]);
@@ -247,9 +264,12 @@ public class AggregationServerTests
                 RequestedParameters = new MonitoringParameters()
             };
             var errors = new List<ServiceResult> { null };
+            var items = new List<IMonitoredItem> { null };
             server.Master.CreateMonitoredItems(new OperationContext(new RequestHeader(), RequestType.CreateMonitoredItems, null), 1, 100, TimestampsToReturn.Both,
-                [request], errors, new List<MonitoringFilterResult> { null }, new List<IMonitoredItem> { null }, false);
+                [request], errors, new List<MonitoringFilterResult> { null }, items, false);
             Assert.Equal(StatusCodes.BadAttributeIdInvalid, errors[0].Code);
+            // No item is left behind in a node manager for the rejected request.
+            Assert.Null(items[0]);
         }
         finally
         {
