@@ -140,7 +140,7 @@ namespace opc_ua_dotnet_std_sdk
                     MaxNodesPerTranslateBrowsePathsToNodeIds = 1000,
                     MaxMonitoredItemsPerCall = 1000
                 },
-                BaseAddresses = DefaultServerInterfaceBaseAddresses
+                BaseAddresses = new StringCollection(DefaultServerInterfaceBaseAddresses)
             };
 
             // DeleteOnLoad clears the previous log file each time the configuration is loaded.

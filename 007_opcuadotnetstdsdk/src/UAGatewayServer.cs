@@ -418,7 +418,7 @@ namespace opc_ua_dotnet_std_sdk
             else
             {
                 tempAppInstance.ApplicationConfiguration.ServerConfiguration.BaseAddresses =
-                    DefaultApplicationConfiguration.DefaultServerInterfaceBaseAddresses;
+                    new StringCollection(DefaultApplicationConfiguration.DefaultServerInterfaceBaseAddresses);
             }
 
             return tempAppInstance;
@@ -452,7 +452,7 @@ namespace opc_ua_dotnet_std_sdk
             else
             {
                 tempAppInstance.ApplicationConfiguration.ServerConfiguration.BaseAddresses =
-                    DefaultApplicationConfiguration.DefaultServerInterfaceBaseAddresses;
+                    new StringCollection(DefaultApplicationConfiguration.DefaultServerInterfaceBaseAddresses);
             }
 
             return tempAppInstance;
@@ -473,25 +473,28 @@ namespace opc_ua_dotnet_std_sdk
             // If no apply is pending, or the last one has finished, start a fresh apply at once.
             // Otherwise at most one follow-up is chained onto the running one. Any further
             // requests fold into that follow-up, which reads the latest config when it runs.
-            if (applyConfigurationTask == null || (applyConfigurationTask?.IsCompleted ?? false))
+            // Requests on other threads check and set applyConfigurationTask and
+            // continuationTriggered one at a time, under configurationLock.
+            lock (configurationLock)
             {
-                // applyConfigurationTask and continuationTriggered are read and written outside
-                // configurationLock.
-                applyConfigurationTask = Task.Run(ApplyServerInterfaceConfiguration);
-            }
-            else if (!continuationTriggered)
-            {
-                continuationTriggered = true;
-
-                // The continuation clears the flag before starting a new apply. So a request that
-                // arrives while the follow-up runs can chain one more pass. The apply itself goes
-                // through Task.Run and is not awaited, so applyConfigurationTask completes before
-                // that apply finishes.
-                applyConfigurationTask = applyConfigurationTask.ContinueWith(antecedent =>
+                if (applyConfigurationTask == null || (applyConfigurationTask?.IsCompleted ?? false))
                 {
-                    continuationTriggered = false;
-                    Task.Run(ApplyServerInterfaceConfiguration);
-                });
+                    applyConfigurationTask = Task.Run(ApplyServerInterfaceConfiguration);
+                }
+                else if (!continuationTriggered)
+                {
+                    continuationTriggered = true;
+
+                    // The continuation clears the flag before starting a new apply. So a request
+                    // that arrives while the follow-up runs can chain one more pass. The apply runs
+                    // inside the continuation, so applyConfigurationTask completes only when that
+                    // apply has finished.
+                    applyConfigurationTask = applyConfigurationTask.ContinueWith(antecedent =>
+                    {
+                        continuationTriggered = false;
+                        ApplyServerInterfaceConfiguration();
+                    });
+                }
             }
         }
 
@@ -547,9 +550,9 @@ namespace opc_ua_dotnet_std_sdk
 
                 try
                 {
-                    // Any ServiceResultException from starting is caught. Only the listener-socket
-                    // failure is reported as Faulted. Other failures return silently and leave
-                    // health at Configuring.
+                    // Any ServiceResultException from starting is caught and reported as Faulted:
+                    // the listener-socket failure with its own event message, the others with
+                    // their message.
                     StartAggregationServer();
 
                 }
@@ -561,11 +564,22 @@ namespace opc_ua_dotnet_std_sdk
                         SendEventMessage(LogEventMessageRequest.Types.Type.Error, error);
                         grpcClient?.UpdateHealthSync(HealthStatusRequest.Types.Status.Faulted, error);
                     }
+                    else
+                    {
+                        grpcClient?.UpdateHealthSync(HealthStatusRequest.Types.Status.Faulted, ex.Message);
+                    }
                     // Returning skips the Running health update and the "started" log line. The
                     // finally block still unhooks the validation handler.
                     return;
                 }
                 
+            }
+            catch (InvalidOperationException ex)
+            {
+                // An invalid configuration, such as an empty user token policy list, leaves the
+                // server stopped and is reported as Faulted.
+                grpcClient?.UpdateHealthSync(HealthStatusRequest.Types.Status.Faulted, ex.Message);
+                return;
             }
             finally
             {
@@ -701,9 +715,8 @@ namespace opc_ua_dotnet_std_sdk
             // grab lock to start working with shared variables
             lock (configurationLock)
             {
-                // An empty token policy list is rejected with InvalidOperationException. That
-                // exception is not caught in ApplyServerInterfaceConfiguration, so it escapes the
-                // task running the apply.
+                // An empty token policy list is rejected with InvalidOperationException, which
+                // ApplyServerInterfaceConfiguration reports as Faulted.
                 if (serverInterfaceConfig.request.ServerInterfaceConfiguration.UserTokenPolicies.Count != 0)
                 {
                     foreach (IPC.PluginToUAG.UserTokenPolicy utp in serverInterfaceConfig.request.ServerInterfaceConfiguration.UserTokenPolicies)

@@ -121,9 +121,16 @@ public class GatewayTests
         GrpcLinkTests.FakePlugin.HealthReplyDelay = TimeSpan.FromSeconds(1);
         try
         {
-            // The rig is disposed as soon as the plugin has recorded RUNNING, before it answers.
+            // Requests that arrive during an apply wait for it: the second is chained to the first, and a third, sent while
+            // the second runs, follows that one. The rig is disposed as soon as the plugin has recorded RUNNING, before it answers.
             using var rig = new Rig();
-            rig.Apply(ServerRequest(("localhost", (uint)GrpcLinkTests.FreePort())), 1);
+            var request = ServerRequest(("localhost", (uint)GrpcLinkTests.FreePort()));
+            rig.Gateway.OnServerInterfaceConfigReceived(null, new() { request = request });
+            rig.Gateway.OnServerInterfaceConfigReceived(null, new() { request = request });
+            Rig.WaitFor(() => rig.Seen<HealthStatusRequest>().Count(h => h.Status == Health.Configuring) == 2);
+            rig.Apply(request, 3);
+            Assert.Equal(new[] { Health.Starting, Health.Configuring, Health.Running, Health.Configuring, Health.Running, Health.Configuring, Health.Running },
+                rig.Seen<HealthStatusRequest>().Select(h => h.Status));
         }
         finally
         {
