@@ -748,6 +748,11 @@ namespace AggregationServer
                 {
                     NodeHandle handle = handles[index++];
                     MonitoredItem localMonitoredItem = localMonitoredItems[handle.Index] as MonitoredItem;
+                    // A handle whose local item was not created has no value to take.
+                    if (localMonitoredItem == null)
+                    {
+                        continue;
+                    }
                     // create local copy by updating the value.
                     BaseDataVariableState? localAttributes = handle.Node as BaseDataVariableState;
                     if (localAttributes != null)
@@ -2442,6 +2447,13 @@ namespace AggregationServer
                         indexesToGlobalIds[nodeToProcess.Index],
                         out filterResult,
                         out monitoredItem);
+                }
+                // A refused local item keeps its error, and its downstream item is flagged for
+                // deletion like one that could not be mapped.
+                if (monitoredItem == null)
+                {
+                    downstreamMonitoredItem.Subscription.RemoveItem(downstreamMonitoredItem);
+                    continue;
                 }
                 // set monitoring filter result in southbound service.
                 filterErrors[nodeToProcess.Index] = filterResult;

@@ -153,9 +153,10 @@ namespace AggregationServer
         {
             // Round up
             int wholeMinutes = m_settings.SubscriptionLifetime;
-            int publishingIntervalSeconds = m_settings.PublishingInterval;
+            int publishingIntervalSeconds = Math.Max(1, m_settings.PublishingInterval);
             // Ceiling division: SubscriptionLifetime 60 with PublishingInterval 7 gives 60 / 7 =
-            // 8, remainder 4, so 9. A PublishingInterval of 0 throws DivideByZeroException.
+            // 8, remainder 4, so 9. A PublishingInterval of 0 (as fast as the server can) is
+            // divided as 1.
             bool hasFractionalLifetimeCount = wholeMinutes % publishingIntervalSeconds != 0;
 
             int lifetimeCount = wholeMinutes / publishingIntervalSeconds;

@@ -231,10 +231,14 @@ public class AggregationServerTests
             Assert.Equal(StatusCodes.Good, results[0].Code);
             Assert.Equal(2.5, device.Level.Value);
 
-            var items = new List<IMonitoredItem> { null };
+            // An event item refused beside it leaves Level's item its initial value.
+            var items = new List<IMonitoredItem> { null, null };
+            MonitoredItemCreateRequest Item(NodeId node, uint attribute) => new() { ItemToMonitor = new ReadValueId { NodeId = node, AttributeId = attribute }, MonitoringMode = MonitoringMode.Reporting, RequestedParameters = new MonitoringParameters { QueueSize = 10 } };
+            var errors = new List<ServiceResult> { null, null };
             server.Master.CreateMonitoredItems(Context(RequestType.CreateMonitoredItems), 1, 100, TimestampsToReturn.Both,
-                [new MonitoredItemCreateRequest { ItemToMonitor = new ReadValueId { NodeId = level }, MonitoringMode = MonitoringMode.Reporting, RequestedParameters = new MonitoringParameters { QueueSize = 10 } }],
-                new List<ServiceResult> { null }, new List<MonitoringFilterResult> { null }, items, false);
+                [Item(level, Attributes.Value), Item((NodeId)Child(root, "Line"), Attributes.EventNotifier)], errors, new List<MonitoringFilterResult> { null, null }, items, false);
+            Assert.Equal(StatusCodes.BadAttributeIdInvalid, errors[1].Code);
+            Assert.Contains(((Opc.Ua.Server.MonitoredItem)items[0]).QueuedValues.ToArray(), v => Equals(v.Value, 2.5));
             device.Level.Value = 7.0;
             device.Level.ClearChangeMasks(null, false);
             Assert.True(SpinWait.SpinUntil(() => ((Opc.Ua.Server.MonitoredItem)items[0]).QueuedValues.ToArray().Any(v => Equals(v.Value, 7.0)), TimeSpan.FromSeconds(10)));
@@ -280,6 +284,7 @@ public class AggregationServerTests
     [Theory]
     [InlineData(60, 7, 9u)]
     [InlineData(60, 6, 10u)]
+    [InlineData(60, 0, 60u)]
     public void SubscriptionBuilder_RoundsLifetimeCountUp(int lifetime, int publishingInterval, uint expected)
     {
         var settings = new ClientInterfaceConfiguration.Settings { SubscriptionLifetime = lifetime, PublishingInterval = publishingInterval };
