@@ -39,7 +39,7 @@ namespace common
 		public static string FenvovoUaServerTrustedCertPath => string.Format(FenvovoUaServerTrustedCertPathFormat, ProductStrings.OEM);
 		public static string ServerInterfaceTrustedIssuerCertPath => string.Format(TrustedIssuerPathFormat, ProductStrings.OEM, ServerInterface);
 		public static string ServerInterfaceTrustedPeerCertPath => string.Format(TrustedPeerCertPathFormat, ProductStrings.OEM, ServerInterface);
-		public static string ServerIntferfaceRejectedCertPath => string.Format(RejectedCertPathFormat, ProductStrings.OEM, ServerInterface);
+		public static string ServerInterfaceRejectedCertPath => string.Format(RejectedCertPathFormat, ProductStrings.OEM, ServerInterface);
 		public static string ServerInterfaceUserIssuerCertPath => string.Format(UserIssuerCertPathFormat, ProductStrings.OEM, ServerInterface);
 		public static string ServerInterfaceTrustedUserCertPath => string.Format(TrustedUserCertPathFormat, ProductStrings.OEM, ServerInterface);
 		public static string ServerInterfaceRejectedUserCertPath => string.Format(RejectedUserCertPathFormat, ProductStrings.OEM, ServerInterface);
@@ -49,7 +49,7 @@ namespace common
 		public static string ClientInterfaceApplicationPublicCertPath => string.Format(ApplicationPublicCertPathFormat, ProductStrings.OEM, ClientInterface);
 		public static string ClientInterfaceTrustedIssuerCertPath => string.Format(TrustedIssuerPathFormat, ProductStrings.OEM, ClientInterface);
 		public static string ClientInterfaceTrustedPeerCertPath => string.Format(TrustedPeerCertPathFormat, ProductStrings.OEM, ClientInterface);
-		public static string ClientIntferfaceRejectedCertPath => string.Format(RejectedCertPathFormat, ProductStrings.OEM, ClientInterface);
+		public static string ClientInterfaceRejectedCertPath => string.Format(RejectedCertPathFormat, ProductStrings.OEM, ClientInterface);
 		public static string ClientInterfaceUserIssuerCertPath => string.Format(UserIssuerCertPathFormat, ProductStrings.OEM, ClientInterface);
 		public static string ClientInterfaceTrustedUserCertPath => string.Format(TrustedUserCertPathFormat, ProductStrings.OEM, ClientInterface);
 		public static string ClientInterfaceRejectedUserCertPath => string.Format(RejectedUserCertPathFormat, ProductStrings.OEM, ClientInterface);

@@ -124,7 +124,7 @@ namespace common
 
 		void setTraceServiceSize(string traceServiceSize_nBytes);
 
-		void setTraceServicePersistanceMode(string traceServicePersistenceMode);
+		void setTraceServicePersistenceMode(string traceServicePersistenceMode);
 
 		void setTraceServiceMinDaysToPreserve(string traceServiceMinDaysToPreserve);
 
@@ -132,7 +132,7 @@ namespace common
 
 		void setTraceStackSize(string traceStackSize_nBytes);
 
-		void setTraceStackPersistanceMode(string traceStackPersistenceMode);
+		void setTraceStackPersistenceMode(string traceStackPersistenceMode);
 
 		void setTraceStackMinDaysToPreserve(string traceStackMinDaysToPreserve);
 	}

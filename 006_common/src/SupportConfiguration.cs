@@ -11,14 +11,14 @@ namespace common
 		public SupportConfiguration()
 		{
 			traceServiceLevel = ISupportConfiguration.TraceLevel.None;
-			traceServiceSize_nBytes = 10 * ISupportConfiguration.MB;  // 10 MB
+			traceServiceSize_nBytes = ISupportConfiguration.DefaultTraceSize_nBytes;
 			traceServicePersistenceMode = ISupportConfiguration.PersistenceMode.SingleFile;
-			traceServiceMinDaysToPreserve = 30;
+			traceServiceMinDaysToPreserve = ISupportConfiguration.DefaultMinDaysToPreserve;
 
 			traceStackLevel = ISupportConfiguration.TraceLevel.None;
-			traceStackSize_nBytes = 10 * ISupportConfiguration.MB; // 10 MB
+			traceStackSize_nBytes = ISupportConfiguration.DefaultTraceSize_nBytes;
 			traceStackPersistenceMode = ISupportConfiguration.PersistenceMode.SingleFile;
-			traceStackMinDaysToPreserve = 30;
+			traceStackMinDaysToPreserve = ISupportConfiguration.DefaultMinDaysToPreserve;
 		}
 
 		/// <summary>
@@ -43,12 +43,12 @@ namespace common
 		{
 			setTraceServiceLevel(traceServiceLevel);
 			setTraceServiceSize(traceServiceSize_nBytes);
-			setTraceServicePersistanceMode(traceServicePersistenceMode);
+			setTraceServicePersistenceMode(traceServicePersistenceMode);
 			setTraceServiceMinDaysToPreserve(traceServiceMinDaysToPreserve);
 
 			setTraceStackLevel(traceStackLevel);
 			setTraceStackSize(traceStackSize_nBytes);
-			setTraceStackPersistanceMode(traceStackPersistenceMode);
+			setTraceStackPersistenceMode(traceStackPersistenceMode);
 			setTraceStackMinDaysToPreserve(traceStackMinDaysToPreserve);
 		}
 
@@ -72,7 +72,7 @@ namespace common
 			traceServiceSize_nBytes = validateTraceSize(traceSize_nBytes);
 		}
 
-		public void setTraceServicePersistanceMode(string traceServicePersistenceMode)
+		public void setTraceServicePersistenceMode(string traceServicePersistenceMode)
 		{
 			this.traceServicePersistenceMode = validatePersistenceMode(traceServicePersistenceMode);
 		}
@@ -92,7 +92,7 @@ namespace common
 			traceStackSize_nBytes = validateTraceSize(traceSize_nBytes);
 		}
 
-		public void setTraceStackPersistanceMode(string traceStackPersistenceMode)
+		public void setTraceStackPersistenceMode(string traceStackPersistenceMode)
 		{
 			this.traceStackPersistenceMode = validatePersistenceMode(traceStackPersistenceMode);
 		}

@@ -56,13 +56,13 @@ namespace common
 				var configServiceSection = configurationRoot.GetSection("trace:service");
 				supportConfiguration.setTraceServiceLevel(validateInput(configServiceSection["Trace Level"] ?? configServiceSection["level"]));
 				supportConfiguration.setTraceServiceSize(validateInput(configServiceSection["Trace Log KB"] ?? configServiceSection["size"]));
-				supportConfiguration.setTraceServicePersistanceMode(validateInput(configServiceSection["Trace Log Persistence"]));
+				supportConfiguration.setTraceServicePersistenceMode(validateInput(configServiceSection["Trace Log Persistence"]));
 				supportConfiguration.setTraceServiceMinDaysToPreserve(validateInput(configServiceSection["Trace Log Days"]));
 
 				var configStackSection = configurationRoot.GetSection("trace:stack");
 				supportConfiguration.setTraceStackLevel(validateInput(configStackSection["Trace Level"] ?? configStackSection["level"]));
 				supportConfiguration.setTraceStackSize(validateInput(configStackSection["Trace Log KB"] ?? configStackSection["size"]));
-				supportConfiguration.setTraceStackPersistanceMode(validateInput(configStackSection["Trace Log Persistence"]));
+				supportConfiguration.setTraceStackPersistenceMode(validateInput(configStackSection["Trace Log Persistence"]));
 				supportConfiguration.setTraceStackMinDaysToPreserve(validateInput(configStackSection["Trace Log Days"]));
 			}
 		}

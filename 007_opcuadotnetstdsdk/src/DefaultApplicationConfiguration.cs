@@ -49,7 +49,7 @@ namespace opc_ua_dotnet_std_sdk
                 RejectedCertificateStore = new CertificateStoreIdentifier
                 {
                     StoreType = CertificateStoreType.Directory,
-                    StorePath = $"{common.Utilities.installedAppDataPath}/{common.CertificateStorePathStrings.ServerIntferfaceRejectedCertPath}"
+                    StorePath = $"{common.Utilities.installedAppDataPath}/{common.CertificateStorePathStrings.ServerInterfaceRejectedCertPath}"
                 },
                 UserIssuerCertificates = new CertificateTrustList
                 {
@@ -198,7 +198,7 @@ namespace opc_ua_dotnet_std_sdk
                 RejectedCertificateStore = new CertificateStoreIdentifier
                 {
                     StoreType = CertificateStoreType.Directory,
-                    StorePath = $"{common.Utilities.installedAppDataPath}/{common.CertificateStorePathStrings.ClientIntferfaceRejectedCertPath}"
+                    StorePath = $"{common.Utilities.installedAppDataPath}/{common.CertificateStorePathStrings.ClientInterfaceRejectedCertPath}"
                 },
                 UserIssuerCertificates = new CertificateTrustList
                 {
