@@ -26,10 +26,9 @@ namespace opc_ua_gateway
         {
             builder.RegisterType<opc_ua_dotnet_std_sdk.UAGatewayServer>().As<opc_ua_dotnet_std_sdk.IUAGatewayServer>();
 
-            string uaPluginAddress;
             UAGatewaySettingsFile uagf = new UAGatewaySettingsFile(OEMDefaults.OEMDefaultValues.uagSettingsFilePath);
             // The plugin is always reached on localhost; only its port comes from settings.
-            uaPluginAddress = @$"https://localhost:{uagf.settings.uagPlugin.grpcPort}";
+            string uaPluginAddress = $"https://localhost:{uagf.settings.uagPlugin.grpcPort}";
 
             builder.RegisterType<GrpcClient.GrpcClient>()
                 .As<GrpcClient.IGrpcClient>()
@@ -51,15 +50,10 @@ namespace opc_ua_gateway
 
             builder.RegisterType<FileOps>().As<IFileOps>().SingleInstance();
 
-            string applicationCertTempPath = CertificateStorePathStrings.ClientInterfaceApplicationPublicCertPath;
-            // Reset before each call because it is passed by ref and may be changed by the call.
-            string certpathtemp = "";
             string applicationCertPath = ProductStrings.CreateProgramDataPath(
-                ref applicationCertTempPath, ref certpathtemp);
-            string kepserverUaCertTempPath = CertificateStorePathStrings.FenvovoUaServerTrustedCertPath;
-            certpathtemp = "";
+                CertificateStorePathStrings.ClientInterfaceApplicationPublicCertPath);
             string kepserverUaCertPath = ProductStrings.CreateProgramDataPath(
-                ref kepserverUaCertTempPath, ref certpathtemp);
+                CertificateStorePathStrings.FenvovoUaServerTrustedCertPath);
 
             // Both certificate paths are resolved once at registration and fixed for the
             // container's lifetime.

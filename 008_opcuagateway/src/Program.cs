@@ -27,7 +27,7 @@ namespace opc_ua_gateway
         {
             using (ILifetimeScope scope = InversionOfControl.Container.BeginLifetimeScope())
             {
-                using (IUAGatewayServer uaGateway = (scope.Resolve<IUAGatewayServer>()))
+                using (IUAGatewayServer uaGateway = scope.Resolve<IUAGatewayServer>())
                 {
                     ManualResetEvent quitEvent = new ManualResetEvent(false);
                     try
