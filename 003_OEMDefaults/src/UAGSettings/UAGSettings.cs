@@ -82,7 +82,7 @@ namespace UAGSettings
             string jsonSettings = File.ReadAllText( settingsFilePath );
 
             // interpret the content into the data classes defined above
-            settings = System.Text.Json.JsonSerializer.Deserialize<UAGatewaySettings>( jsonSettings );
+            settings = JsonSerializer.Deserialize<UAGatewaySettings>( jsonSettings );
 
         } // ReadSettings
 
