@@ -238,7 +238,7 @@ namespace GrpcServer
 
                                             // Always serves the instance certificate, whatever
                                             // host name the client asks for.
-                                            httpsOptions.ServerCertificateSelector = (Microsoft.AspNetCore.Connections.ConnectionContext context, string dnsName) =>
+                                            httpsOptions.ServerCertificateSelector = (ConnectionContext context, string dnsName) =>
                                             {
                                                 return instanceCertificate;
                                             };

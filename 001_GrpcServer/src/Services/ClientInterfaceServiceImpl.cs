@@ -41,7 +41,7 @@ namespace GrpcServer.Services
             }
 
             // The masked clone is the only version that gets logged.
-            Log.Information($"Received ClientInterfaceRequest: {logRequest.ToString()}");
+            Log.Information($"Received ClientInterfaceRequest: {logRequest}");
 
             // The reply carries the handler's result, and it is false when no handler is set or
             // the handler throws.
