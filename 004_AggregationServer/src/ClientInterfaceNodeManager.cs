@@ -29,7 +29,7 @@ namespace AggregationServer
         /// Returns true when the identity holds the given permission. An exception thrown by the
         /// delegate counts as denial.
         /// </summary>
-        public delegate bool CheckUserPermissionsDelegate(IUserIdentity userIdentity, PermissionType permisssionType);
+        public delegate bool CheckUserPermissionsDelegate(IUserIdentity userIdentity, PermissionType permissionType);
         /// <summary>
         /// When null, every permission check passes.
         /// </summary>
@@ -929,7 +929,6 @@ namespace AggregationServer
 
                     // upstream modify logic.
                     SetQueueSizeAndDiscardPolicy(monitoredItem.IsDurable, modifyItem.RequestedParameters, out uint queueSize, out bool discardOldest);
-                    _ = modifyItem.RequestedParameters.SamplingInterval;
 
                     // call base implementation.
                     base.ModifyMonitoredItems(context,
@@ -956,9 +955,9 @@ namespace AggregationServer
                     {
                         m_log.Do.LogError($"Could not modify Monitored Item with UA Gateway Configuration: {e}");
 
-                        ServiceResult m_Result = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Could not modify Monitored Item with UA Gateway Configuration.");
+                        ServiceResult error = ServiceResult.Create(e, StatusCodes.BadUnexpectedError, "Could not modify Monitored Item with UA Gateway Configuration.");
 
-                        errors[ii] = m_Result;
+                        errors[ii] = error;
                         continue;
                     }
 
@@ -1195,16 +1194,16 @@ namespace AggregationServer
                     }
 
                     // modify the downstream monitored item
-                    Subscription downsreamSubscription = ClientInterfaceSessionManager.GetSubscriptions()
+                    Subscription downstreamSubscription = ClientInterfaceSessionManager.GetSubscriptions()
                         .Where(x => x == ClientInterfaceSessionManager.FindCorrespondingDownstreamMonitoredItem(monitoredItem)?.Subscription).SingleOrDefault();
 
-                    if (downsreamSubscription != null)
+                    if (downstreamSubscription != null)
                     {
                         // Each subscription is collected once so SetMonitoringMode is sent once
                         // per subscription.
-                        if (!subsToModify.Contains(downsreamSubscription))
+                        if (!subsToModify.Contains(downstreamSubscription))
                         {
-                            subsToModify.Add(downsreamSubscription);
+                            subsToModify.Add(downstreamSubscription);
                         }
                         // check if local node monitored item.
                         lock (Lock)
@@ -1632,7 +1631,7 @@ namespace AggregationServer
 
             var nodeStateReference = reference as NodeStateReference;
 
-            var node = nodeStateReference.Target as NodeState;
+            var node = nodeStateReference.Target;
 
             using var target = node as BaseInstanceState;
             if (target == null)
@@ -2199,7 +2198,7 @@ namespace AggregationServer
                             StatusCode = e.InnerException is ServiceResultException inner ? inner.Result.Code : ClientInterfaceStatusEventArgs.StatusCodeNotAvailable,
                             ConnectionName = m_settings.Name
                         });
-                };
+                }
                 // Callers always see BadNotConnected. The underlying cause goes only to the log,
                 // the root name and the status event.
                 throw new ServiceResultException(StatusCodes.BadNotConnected, "Server not connected.");
@@ -2420,8 +2419,8 @@ namespace AggregationServer
 
                 // A null result makes the code flag the downstream item for deletion. ApplyChanges
                 // in the loop at the end sends that deletion.
-                NodeState values = MapRemoteMonitoredItemToLocalObject(downstreamMonitoredItem, nodeToProcess);
-                if (values == null)
+                NodeState localNode = MapRemoteMonitoredItemToLocalObject(downstreamMonitoredItem, nodeToProcess);
+                if (localNode == null)
                 {
                     m_log.Do.LogError($"Local MonitoredItem creation failed. Could not map the downstream monitored item " +
                         $"for requested node Id: '{nodeToProcess.NodeId}' to a local object. Flagging downstream item for deletion.");
@@ -2526,8 +2525,8 @@ namespace AggregationServer
             DiagnosticsMasks diagnosticsMasks,
             TimestampsToReturn timestampsToReturn,
             MonitoredItemCreateRequest itemToCreate,
-            bool createDurrable,
-            uint globalIdCounter,
+            bool createDurable,
+            uint globalId,
             out MonitoringFilterResult filterResult,
             out IMonitoredItem monitoredItem)
         {
@@ -2560,12 +2559,12 @@ namespace AggregationServer
             // BuildCreateMonitoredItemsRequestsForServer, which is also the downstream item's
             // client handle. OnMonitoredItemDeleted relies on this to find the downstream item
             // with FindItemByClientHandle(monitoredItem.Id).
-            uint id = globalIdCounter;
+            uint id = globalId;
             // The local item gets sampling interval 0, and filter validation is done with 0 as
             // well. The requested interval is applied only to the downstream item in
             // BuildCreateMonitoredItemsRequestsForServer.
             double samplingInterval = 0;
-            SetQueueSizeAndDiscardPolicy(createDurrable, itemToCreate.RequestedParameters, out uint queueSize, out bool discardOldest);
+            SetQueueSizeAndDiscardPolicy(createDurable, itemToCreate.RequestedParameters, out uint queueSize, out bool discardOldest);
             Range euRange = null;
             MonitoringFilter filterToUse = null;
             ServiceResult error = ValidateMonitoringFilter(context, handle, itemToCreate.ItemToMonitor.AttributeId, samplingInterval, queueSize, parameters.Filter, out filterToUse, out euRange, out filterResult);
@@ -2593,7 +2592,7 @@ namespace AggregationServer
                 queueSize,
                 discardOldest,
                 0,
-                createDurrable);
+                createDurable);
 
             error = ReadInitialValue(context, handle, datachangeItem);
             // only return bad status codes. node level errors (e.g. StatusCodes.BadUserAccessDenied) will
