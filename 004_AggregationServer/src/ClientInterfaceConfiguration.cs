@@ -32,7 +32,7 @@ namespace AggregationServer
         /// <summary>
         /// The default maximum monitored items per subscription value.
         /// </summary>
-        public const int DefaultMaxMonitoredItemsPerSubscription = 2147483647;
+        public const int DefaultMaxMonitoredItemsPerSubscription = int.MaxValue;
 
         /// <summary>
         /// The default passthrough enabled value.

@@ -23,7 +23,7 @@ namespace AggregationServer
             params INodeManager[] additionalManagers)
             : base(server, configuration, dynamicNamespaceUri, additionalManagers)
         {
-            m_log = new Log($"{PathUtils.GetCurrentFilePath()}");
+            m_log = new Log(PathUtils.GetCurrentFilePath());
             // The configured int is cast to uint, so a negative setting wraps to a very large
             // limit.
             m_maxContinuationPointsPerBrowse =
@@ -65,7 +65,7 @@ namespace AggregationServer
 
             // These are the indexes of items that asked for EventNotifier. They are used after the
             // base call to force the result for each one.
-            var eventResults = new List<int>();
+            var eventItemIndexes = new List<int>();
 
             for (int ii = 0; ii < itemsToCreate.Count; ii++)
             {
@@ -77,7 +77,7 @@ namespace AggregationServer
                     // call rejects the item and creates none. The caller's request objects keep 0
                     // after this method returns.
                     itemsToCreate[ii].ItemToMonitor.AttributeId = 0;
-                    eventResults.Add(ii);
+                    eventItemIndexes.Add(ii);
                     m_log.Do.LogDebug($"CreateMonitoredItems for event rejected {ii}");
                 }
             }
@@ -96,14 +96,14 @@ namespace AggregationServer
             // errors is index-aligned with itemsToCreate. Each recorded index must end as
             // BadAttributeIdInvalid, whatever the base call produced, so clients see event
             // subscriptions rejected.
-            foreach (int errLoc in eventResults)
+            foreach (int errLoc in eventItemIndexes)
             {
                 if (errLoc < errors.Count)
                 {
-                    if ((uint)StatusCodes.BadAttributeIdInvalid != errors[errLoc].StatusCode)
+                    if (StatusCodes.BadAttributeIdInvalid != errors[errLoc].StatusCode)
                     {
                         m_log.Do.LogError($"CreateMonitoredItems unexpected error result {errors[errLoc]}");
-                        errors[errLoc] = new ServiceResult((uint)StatusCodes.BadAttributeIdInvalid);
+                        errors[errLoc] = new ServiceResult(StatusCodes.BadAttributeIdInvalid);
                     }
                 }
                 else
@@ -295,11 +295,11 @@ namespace AggregationServer
                 if (nodesToRead[i] != null && values[i] != null && values[i].Value != null)
                 {
                     // This runs after both paths, so namespace 0 reads are adjusted too. Any
-                    // non-null EventNotifier value is replaced by byte 0, which reports the node
+                    // non-null EventNotifier value is replaced by EventNotifiers.None, which reports the node
                     // as no event source, in line with event subscriptions being rejected above.
                     if (nodesToRead[i].AttributeId == Attributes.EventNotifier)
                     {
-                        values[i].Value = (byte)0;
+                        values[i].Value = EventNotifiers.None;
                     }
                 }
             }

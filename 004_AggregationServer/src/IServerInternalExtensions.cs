@@ -16,10 +16,9 @@ namespace AggregationServer
         public static void SendObjectsFolderModelChangeEvent(this IServerInternal server, ModelChangeStructureVerbMask changeType)
         {
             // Get the Objects folder
-            var objectsFolder = ((CustomNodeManager2)server.DiagnosticsNodeManager).FindNodeInAddressSpace(Objects.ObjectsFolder);
+            var objectsFolder = server.DiagnosticsNodeManager.FindNodeInAddressSpace(Objects.ObjectsFolder);
 
-            // DiagnosticsNodeManager must be a CustomNodeManager2 or the cast above throws
-            // InvalidCastException. The Objects folder found there becomes the event source.
+            // The Objects folder found in DiagnosticsNodeManager becomes the event source.
             SendObjectsFolderModelChangeEvent(server, server.DefaultSystemContext, objectsFolder, changeType);
         }
 

@@ -25,7 +25,7 @@ namespace AggregationServer
         /// while any other occupant of the index is kept and logged as an error.
         /// </summary>
         public static readonly string namespaceURIGapEntry = " ";
-        private readonly Log m_log = new Log("C:\\builds\\fenvovo\\Products\\opc-ua-gateway\\ua-netstandard-samples\\Workshop\\Aggregation\\Server\\NamespaceURICache.cs");
+        private readonly Log m_log = new Log();
 
         private Dictionary<uint, string> cache = new Dictionary<uint, string>();
 

@@ -13,7 +13,7 @@ namespace AggregationServer
     {
         string namespacesFilePath;
 
-        readonly Log m_log = new Log($"{PathUtils.GetCurrentFilePath()}");
+        readonly Log m_log = new Log(PathUtils.GetCurrentFilePath());
 
         public NamespaceURICacheSerializer(string _namespacesFilePath)
         {

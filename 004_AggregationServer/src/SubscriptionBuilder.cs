@@ -152,14 +152,14 @@ namespace AggregationServer
         private uint CalculateRequestedSubscriptionLifetimeCount()
         {
             // Round up
-            int wholeMinutes = m_settings.SubscriptionLifetime;
-            int publishingIntervalSeconds = Math.Max(1, m_settings.PublishingInterval);
+            int lifetime = m_settings.SubscriptionLifetime;
+            int publishingInterval = Math.Max(1, m_settings.PublishingInterval);
             // Ceiling division: SubscriptionLifetime 60 with PublishingInterval 7 gives 60 / 7 =
             // 8, remainder 4, so 9. A PublishingInterval of 0 (as fast as the server can) is
             // divided as 1.
-            bool hasFractionalLifetimeCount = wholeMinutes % publishingIntervalSeconds != 0;
+            bool hasFractionalLifetimeCount = lifetime % publishingInterval != 0;
 
-            int lifetimeCount = wholeMinutes / publishingIntervalSeconds;
+            int lifetimeCount = lifetime / publishingInterval;
 
             if (hasFractionalLifetimeCount)
                 lifetimeCount += 1;

@@ -31,7 +31,7 @@ namespace AggregationServer
                 return x509User1.Certificate.Thumbprint.Equals(x509User2.Certificate.Thumbprint);
 
             // if equality between different identities is needed, it must be added above
-            return userIdentity1.IsEqual((IEncodeable)userIdentity2);
+            return userIdentity1.IsEqual(userIdentity2);
         }
 
         public int GetHashCode(UserIdentityToken userIdentity)
