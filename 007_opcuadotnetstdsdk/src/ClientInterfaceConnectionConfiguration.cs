@@ -44,13 +44,13 @@ namespace opc_ua_dotnet_std_sdk
             public string Name { get; set; } = "Root";
 
             // Session Timeout (m/s)
-            public uint SessionTimeout { get; set; } = 60000;
+            public uint SessionTimeout { get; set; } = AggregationServer.ClientInterfaceConfiguration.DefaultSessionTimeout;
 
             // Publishing Interval [0,300000] (m/s)
-            public int PublishingInterval { get; set; } = 500;
+            public int PublishingInterval { get; set; } = AggregationServer.ClientInterfaceConfiguration.DefaultPublishingInterval;
 
             // Subscription Lifetime [0,0xFFFFFFFF] (m/s)
-            public int SubscriptionLifetime { get; set; } = 500000;
+            public int SubscriptionLifetime { get; set; } = AggregationServer.ClientInterfaceConfiguration.DefaultSubscriptionLifetime;
 
             // Max Monitored Items Per Subscription [0,0xFFFFFFFF]
             public int MaxMonitoredItemsPerSubscription { get; set; } = int.MaxValue;
@@ -59,7 +59,7 @@ namespace opc_ua_dotnet_std_sdk
             public bool PassthroughEnabled { get; set; } = true;
 
             // Notification Queue Size [0,0xFFFFFF]
-            public int MonitoredItemNotificationQueueSize { get; set; } = 1;
+            public int MonitoredItemNotificationQueueSize { get; set; } = AggregationServer.ClientInterfaceConfiguration.DefaultQueueSize;
 
             // Discard Policy -> true (Discard Oldest), false (Discard Newest)
             public bool DiscardOldest { get; set; } = true;

@@ -59,7 +59,7 @@ namespace opc_ua_dotnet_std_sdk
                         {
                             return false;
                         }
-                        var clientEndpointAddresses = GetAddresess(clientEndpointUri.DnsSafeHost);
+                        var clientEndpointAddresses = GetAddresses(clientEndpointUri.DnsSafeHost);
                         var localHostAddresses = dns.GetHostAddresses(dns.GetHostName());
                         var localAddresses = dns.GetHostAddresses("localhost");
                         return localHostAddresses.Union(localAddresses).Intersect(clientEndpointAddresses).Any();
@@ -76,7 +76,7 @@ namespace opc_ua_dotnet_std_sdk
             }
         }
 
-        private List<IPAddress> GetAddresess(string host)
+        private List<IPAddress> GetAddresses(string host)
         {
             var addresses = new List<IPAddress>();
             IPAddress address;

@@ -40,14 +40,9 @@ public sealed class UAGatewayAggregationServer : AggregationServer
 
         // The cache file lives under the program data configuration path so the namespace order
         // survives restarts.
-        NamespaceURICacheSerializer namespaceURICacheSerializer;
-        {
-            var configurationPath = ProductStrings.ConfigurationsPath;
-            var namespaceURICacheFileName = ProductStrings.NamespaceURICacheFileName;
-            namespaceURICacheSerializer = new NamespaceURICacheSerializer(
-                    ProductStrings.CreateProgramDataPath(ref configurationPath, ref namespaceURICacheFileName)
-                );
-        }
+        NamespaceURICacheSerializer namespaceURICacheSerializer = new NamespaceURICacheSerializer(
+                ProductStrings.CreateProgramDataPath(ProductStrings.ConfigurationsPath, ProductStrings.NamespaceURICacheFileName)
+            );
         namespaceURICache = new(namespaceURICacheSerializer);
     }
 
@@ -138,7 +133,7 @@ public sealed class UAGatewayAggregationServer : AggregationServer
 
         // Skipped when no gRPC client was supplied; unlike the count update, an exception here is
         // not caught.
-        grpcClient?.LogEventMessageSync(IPC.UAGToPlugin.LogEventMessageRequest.Types.Type.Info, sessionCreatedByClientMessage); ;
+        grpcClient?.LogEventMessageSync(IPC.UAGToPlugin.LogEventMessageRequest.Types.Type.Info, sessionCreatedByClientMessage);
         Log.Information($"Activated session {session} '{session.Id}' for reason {reason}");
        
     }

@@ -75,10 +75,8 @@ namespace opc_ua_dotnet_std_sdk
             this.applicationInstance = applicationInstance;
 
             //If no server configuration is present, build one
-            string configurationsPath = ProductStrings.ConfigurationsPath;
-            string serverConfigurationFileName = ProductStrings.ServerConfigurationFileName;
-            string configFilePath = ProductStrings.CreateProgramDataPath(ref configurationsPath,
-                ref serverConfigurationFileName);
+            string configFilePath = ProductStrings.CreateProgramDataPath(ProductStrings.ConfigurationsPath,
+                ProductStrings.ServerConfigurationFileName);
             // A default server configuration is written on first run, so the load below always
             // finds a file.
             if (!File.Exists(configFilePath))
@@ -225,7 +223,7 @@ namespace opc_ua_dotnet_std_sdk
                     GenerateServerInterfaceAppInstanceCertificate();
                     break;
                 case CertificateReissueRequestType.ReissueClientInterfaceCert:
-                    GenerateClientIntferfaceAppInstanceCertificate();
+                    GenerateClientInterfaceAppInstanceCertificate();
                     break;
                 default:
                     Log.Information(
@@ -376,7 +374,7 @@ namespace opc_ua_dotnet_std_sdk
                 error == null ? "Generated" : "Failed to generate");
         }
 
-        private void GenerateClientIntferfaceAppInstanceCertificate()
+        private void GenerateClientInterfaceAppInstanceCertificate()
         {
             ApplicationInstance tempAppInstance = GetClientAppInstance();
 
@@ -401,10 +399,8 @@ namespace opc_ua_dotnet_std_sdk
             tempAppInstance.ApplicationConfiguration = this.clientApplicationConfiguration;
 
             // Use same base addresses as server settings for client app instance (certificate)
-            string configurationsPath = ProductStrings.ConfigurationsPath;
-            string serverConfigurationFileName = ProductStrings.ServerConfigurationFileName;
-            string configFilePath = ProductStrings.CreateProgramDataPath(ref configurationsPath,
-                ref serverConfigurationFileName);
+            string configFilePath = ProductStrings.CreateProgramDataPath(ProductStrings.ConfigurationsPath,
+                ProductStrings.ServerConfigurationFileName);
             if (File.Exists(configFilePath))
             {
                 ApplicationConfiguration applicationConfiguration =
@@ -437,10 +433,8 @@ namespace opc_ua_dotnet_std_sdk
             // discards addresses applied in memory until the next apply.
             tempAppInstance.ApplicationConfiguration = applicationInstance.ApplicationConfiguration;
 
-            string configurationsPath = ProductStrings.ConfigurationsPath;
-            string serverConfigurationFileName = ProductStrings.ServerConfigurationFileName;
-            string configFilePath = ProductStrings.CreateProgramDataPath(ref configurationsPath,
-                    ref serverConfigurationFileName);
+            string configFilePath = ProductStrings.CreateProgramDataPath(ProductStrings.ConfigurationsPath,
+                ProductStrings.ServerConfigurationFileName);
             if (File.Exists(configFilePath))
             {
                 ApplicationConfiguration applicationConfiguration =
@@ -521,7 +515,7 @@ namespace opc_ua_dotnet_std_sdk
                 // This handler only accepts a host-name mismatch, and only for the duration of the
                 // apply. It is removed in the finally block, so later validations stay strict.
                 applicationInstance.ApplicationConfiguration.CertificateValidator.CertificateValidation +=
-                    OnServerEndpointAddapterUpdatedValidationError;
+                    OnServerEndpointAdapterUpdatedValidationError;
 
                 // This must run before the validator Update below, so that the validator picks up
                 // the newly applied security settings.
@@ -584,7 +578,7 @@ namespace opc_ua_dotnet_std_sdk
             finally
             {
                 applicationInstance.ApplicationConfiguration.CertificateValidator.CertificateValidation -=
-                    OnServerEndpointAddapterUpdatedValidationError;
+                    OnServerEndpointAdapterUpdatedValidationError;
             }
 
             Log.Information("Internal server started...");
@@ -679,17 +673,17 @@ namespace opc_ua_dotnet_std_sdk
                     prop.PropertyType == typeof(bool) ||
                     prop.PropertyType == typeof(string))
                 {
-                    object currentConfigValue = prop.GetValue(config.ServerConfiguration);
+                    object defaultConfigValue = prop.GetValue(config.ServerConfiguration);
                     object runningConfigValue = prop.GetValue(runningConfig);
 
                     // A null default against a non-null running value counts as a mismatch. Both
                     // values null counts as equal.
-                    if ((currentConfigValue == null && runningConfigValue != null) ||
-                        ((currentConfigValue != null) && (!currentConfigValue.Equals(runningConfigValue))))
+                    if ((defaultConfigValue == null && runningConfigValue != null) ||
+                        ((defaultConfigValue != null) && (!defaultConfigValue.Equals(runningConfigValue))))
                     {
                         logger.Write(
                             LogEventLevel.Information,
-                            $"[UAGatewayServer]Server Interface Configuration {prop.Name} : {runningConfigValue}/{currentConfigValue}");
+                            $"[UAGatewayServer]Server Interface Configuration {prop.Name} : {runningConfigValue}/{defaultConfigValue}");
                     }
                 }
             }
@@ -949,7 +943,7 @@ namespace opc_ua_dotnet_std_sdk
                         if (cic.CommunicationConfig.HasSessionTimeout)
                         {
                             clientInterfaceConnParams.Settings.SessionTimeout =
-                                (uint)cic.CommunicationConfig.SessionTimeout;
+                                cic.CommunicationConfig.SessionTimeout;
                         }
 
                         if (cic.CommunicationConfig.HasPublishingInterval)
@@ -1077,7 +1071,7 @@ namespace opc_ua_dotnet_std_sdk
 
         #endregion
 
-        private void OnServerEndpointAddapterUpdatedValidationError(CertificateValidator sender, CertificateValidationEventArgs e)
+        private void OnServerEndpointAdapterUpdatedValidationError(CertificateValidator sender, CertificateValidationEventArgs e)
         {
             // Only a host-name mismatch is accepted here. Every other validation error is left for
             // the normal validation result.

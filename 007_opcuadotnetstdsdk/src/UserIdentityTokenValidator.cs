@@ -91,13 +91,13 @@ namespace opc_ua_dotnet_std_sdk
             // connects, but only with the anonymous role.
             if (isAuthorized(username).IsUserConfigured == false)
             {
-                Utils.LogInfo(512, "Granting Anonymous user privileges to the X509 user '" + username + "'");
+                Utils.LogInfo(Utils.TraceMasks.Security, "Granting Anonymous user privileges to the X509 user '" + username + "'");
                 var anonymousUser = new UserIdentity(X509CertificateToken);
                 anonymousUser.GrantedRoleIds.Add(ObjectIds.WellKnownRole_Anonymous);
                 return anonymousUser;
             }
             var user = new SystemConfigurationIdentity(new UserIdentity(X509CertificateToken));
-            Utils.LogInfo(512, "X509 Token Accepted: " + user?.DisplayName);
+            Utils.LogInfo(Utils.TraceMasks.Security, "X509 Token Accepted: " + user?.DisplayName);
 
             user.GrantedRoleIds.Add(ObjectIds.WellKnownRole_AuthenticatedUser);
             user.GrantedRoleIds.Add(ObjectIds.WellKnownRole_ConfigureAdmin);

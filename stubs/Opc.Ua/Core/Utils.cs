@@ -14,6 +14,7 @@ namespace Opc.Ua
             public const int Service = 0x8;
             public const int ServiceDetail = 0x10;
             public const int Operation = 0x20;
+            public const int Security = 0x200;
             public const int All = 0x3FF;
         }
 
