@@ -89,7 +89,7 @@ namespace opc_ua_dotnet_std_sdk
             SecurityPolicy.Aes128_Sha256_Rsa_Oaep => SecurityPolicies.Aes128_Sha256_RsaOaep,
             SecurityPolicy.Aes256_Sha256_Rsa_Pss => SecurityPolicies.Aes256_Sha256_RsaPss,
             SecurityPolicy.Basic256Sha256 => SecurityPolicies.Basic256Sha256,
-            SecurityPolicy.Basic128Ras15 => SecurityPolicies.Basic128Rsa15,
+            SecurityPolicy.Basic128Rsa15 => SecurityPolicies.Basic128Rsa15,
             SecurityPolicy.Basic256 => SecurityPolicies.Basic256,
             SecurityPolicy.None => SecurityPolicies.None,
             _ => String.Empty,

@@ -37,7 +37,7 @@ namespace opc_ua_dotnet_std_sdk
                 SecurityPolicyUri.Basic256Sha256 => SecurityPolicy.Basic256Sha256,
                 SecurityPolicyUri.Aes128Sha256Rsaoaep => SecurityPolicy.Aes128_Sha256_Rsa_Oaep,
                 SecurityPolicyUri.Aes256Sha256Rsapss => SecurityPolicy.Aes256_Sha256_Rsa_Pss,
-                SecurityPolicyUri.Basic128Rsa15 => SecurityPolicy.Basic128Ras15,
+                SecurityPolicyUri.Basic128Rsa15 => SecurityPolicy.Basic128Rsa15,
                 SecurityPolicyUri.Basic256 => SecurityPolicy.Basic256,
                 _ => throw new InvalidOperationException($"Unexpected security policy - '{securityPolicy}'"),
             };

@@ -55,9 +55,9 @@ public enum SecurityPolicy
     Basic256,
 
     /// <summary>
-    /// 128-bit encryption, RAS 1.5.
+    /// 128-bit encryption, RSA 1.5.
     /// </summary>
-    Basic128Ras15,
+    Basic128Rsa15,
 
     /// <summary>
     /// Standard 256-bit encryption with SHA-256.
